@@ -388,7 +388,7 @@ namespace Syvanix
                 else
                 {
                     ToolActivityNotifier.Notify(new ToolActivityEvent(
-                        toolName, ToolActivityType.Completed, Arguments: argumentsJson));
+                        toolName, ToolActivityType.Completed, Arguments: argumentsJson, Result: result));
                 }
 
                 return result;
