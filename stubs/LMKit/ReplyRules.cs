@@ -17,6 +17,8 @@ public sealed class ReplyRule
     [JsonPropertyName("reply")] public string Reply { get; set; } = "";
     [JsonPropertyName("tool")] public string? Tool { get; set; }
     [JsonPropertyName("arguments")] public JsonObject? Arguments { get; set; }
+    /// <summary>The model the Ollama stand-in lists for this rule (optional).</summary>
+    [JsonPropertyName("model")] public string? Model { get; set; }
 
     /// <summary>The reply with {result} replaced by the tool's result.</summary>
     public string FormatReply(string? toolResult) => Reply.Replace("{result}", toolResult ?? "");

@@ -1,0 +1,112 @@
+// Stand-in for an Ollama server (none can be had here): serves, on 127.0.0.1 only, the part of Ollama's
+// HTTP API that OllamaProvider calls, and answers chats by the reply rules of the LM-Kit stand-in.
+// Start: dotnet run --project stubs/Ollama -- --rules FILE [--port 11434]
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using LMKit.Model;
+
+var builder = WebApplication.CreateBuilder(args);
+var rulesPath = builder.Configuration["rules"] ?? throw new ArgumentException("Usage: --rules FILE [--port 11434]");
+var rules = ReplyRules.Load(rulesPath);
+var models = rules.Select(r => r.Model).OfType<string>().Distinct().ToList();
+var modifiedAt = File.GetLastWriteTimeUtc(rulesPath);
+builder.WebHost.UseUrls($"http://127.0.0.1:{builder.Configuration["port"] ?? "11434"}");
+var app = builder.Build();
+
+// A model's only "layer" is the JSON of its rules: tags and pull report its size and digest.
+byte[] Layer(string model) => JsonSerializer.SerializeToUtf8Bytes(rules.Where(r => r.Model == model));
+string Digest(byte[] layer) => "sha256:" + Convert.ToHexStringLower(SHA256.HashData(layer));
+JsonObject Details() => new() { ["parent_model"] = "", ["format"] = "gguf", ["family"] = "", ["parameter_size"] = "", ["quantization_level"] = "" };
+async Task<JsonObject> Read(HttpRequest request) => (JsonObject)(await JsonNode.ParseAsync(request.Body))!;
+string Named(JsonObject body) => (string?)(body["model"] ?? body["name"]) ?? "";
+bool Streams(JsonObject body) => (bool?)body["stream"] ?? true;
+IResult Error(int status, string error) => Results.Json(new JsonObject { ["error"] = error }, statusCode: status);
+IResult Lines(IEnumerable<JsonObject> lines) => Results.Stream(async stream =>
+{
+    foreach (var line in lines)
+    {
+        await stream.WriteAsync(Encoding.UTF8.GetBytes(line.ToJsonString() + "\n"));
+        await stream.FlushAsync();
+    }
+}, "application/x-ndjson");
+
+app.MapGet("/api/tags", () => new JsonObject
+{
+    ["models"] = new JsonArray(models.Select(model =>
+    {
+        var layer = Layer(model);
+        return (JsonNode)new JsonObject
+        {
+            ["name"] = model, ["model"] = model, ["modified_at"] = modifiedAt,
+            ["size"] = layer.Length, ["digest"] = Digest(layer), ["details"] = Details()
+        };
+    }).ToArray())
+});
+
+app.MapPost("/api/show", async (HttpRequest request) =>
+{
+    var model = Named(await Read(request));
+    if (!models.Contains(model)) return Error(404, $"model '{model}' not found");
+    return Results.Json(new JsonObject
+    {
+        ["modelfile"] = "", ["parameters"] = "", ["template"] = "", ["details"] = Details(),
+        ["model_info"] = new JsonObject(), ["capabilities"] = new JsonArray("completion", "tools"), ["modified_at"] = modifiedAt
+    });
+});
+
+// As Ollama does: a streamed pull always answers 200 and reports a failure as an error line;
+// an unstreamed one answers only its last line, with 500 for an error.
+app.MapPost("/api/pull", async (HttpRequest request) =>
+{
+    var body = await Read(request);
+    var model = Named(body);
+    var lines = new List<JsonObject>();
+    if (!models.Contains(model)) lines.Add(new() { ["error"] = "pull model manifest: file does not exist" });
+    else
+    {
+        var layer = Layer(model);
+        var digest = Digest(layer);
+        lines.Add(new() { ["status"] = "pulling manifest" });
+        for (var quarter = 1; quarter <= 4; quarter++)
+            lines.Add(new() { ["status"] = $"pulling {digest[7..19]}", ["digest"] = digest, ["total"] = layer.Length, ["completed"] = layer.Length * quarter / 4 });
+        lines.Add(new() { ["status"] = "verifying sha256 digest" });
+        lines.Add(new() { ["status"] = "writing manifest" });
+        lines.Add(new() { ["status"] = "success" });
+    }
+    if (Streams(body)) return Lines(lines);
+    return Results.Json(lines[^1], statusCode: lines[^1]["error"] is null ? 200 : 500);
+});
+
+app.MapPost("/api/chat", async (HttpRequest request) =>
+{
+    var body = await Read(request);
+    var model = (string?)body["model"] ?? "";
+    if (!models.Contains(model)) return Error(404, $"model \"{model}\" not found, try pulling it first");
+
+    var messages = body["messages"]?.AsArray().OfType<JsonObject>().ToList() ?? [];
+    var userIndex = messages.FindLastIndex(m => (string?)m["role"] == "user");
+    var userMessage = userIndex < 0 ? "" : (string?)messages[userIndex]["content"] ?? "";
+    var toolMessage = messages.Skip(userIndex + 1).LastOrDefault(m => (string?)m["role"] == "tool");
+    var rule = ReplyRules.Find(rules, userMessage);
+
+    var message = new JsonObject { ["role"] = "assistant", ["content"] = "" };
+    if (rule?.Tool is null) message["content"] = rule?.Reply ?? userMessage;
+    else if (toolMessage is not null) message["content"] = rule.FormatReply((string?)toolMessage["content"]);
+    else message["tool_calls"] = new JsonArray(new JsonObject
+    {
+        ["function"] = new JsonObject { ["name"] = rule.Tool, ["arguments"] = rule.Arguments?.DeepClone() ?? new JsonObject() }
+    });
+
+    JsonObject Chunk(JsonObject reply, bool done)
+    {
+        var chunk = new JsonObject { ["model"] = model, ["created_at"] = DateTime.UtcNow, ["message"] = reply, ["done"] = done };
+        if (done) chunk["done_reason"] = "stop";
+        return chunk;
+    }
+    if (!Streams(body)) return Results.Json(Chunk(message, true));
+    return Lines([Chunk(message, false), Chunk(new JsonObject { ["role"] = "assistant", ["content"] = "" }, true)]);
+});
+
+app.Run();
