@@ -29,7 +29,7 @@ namespace Syvanix
             
             // Pattern: ```language filename\ncontent\n```
             // Also matches: ```language\ncontent\n```
-            var pattern = @"^```+(\w*)\s*([^\n]*)\n(.*?)^```+";
+            var pattern = @"^```+(\w*)[ \t]*([^\n]*)\n(.*?)^```+";
             var regex = new Regex(pattern, RegexOptions.Multiline | RegexOptions.Singleline);
             var matches = regex.Matches(markdown);
 
