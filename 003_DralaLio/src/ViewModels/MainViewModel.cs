@@ -1348,15 +1348,15 @@ namespace DralaLio.ViewModels
                     if (dialog.ShowDialog() == true && !string.IsNullOrWhiteSpace(dialog.SelectedAnswer))
                     {
                         // User provided an answer
-                        var (success, followUpTask, error) = await _followUpManager.AnswerActiveQuestionAsync(dialog.SelectedAnswer);
+                        var (success, modeChange, message) = await _followUpManager.AnswerActiveQuestionAsync(dialog.SelectedAnswer);
 
                         if (success)
                         {
                             AddSystemMessage($"Question: {question.Question}");
                             AddUserMessage($"Answer: {dialog.SelectedAnswer}");
 
-                            // If user selected a mode and we have a follow-up task, switch modes
-                            if (!string.IsNullOrWhiteSpace(followUpTask) && !string.IsNullOrWhiteSpace(dialog.SelectedMode))
+                            // If user selected a mode and a mode change came back, switch modes
+                            if (!string.IsNullOrWhiteSpace(modeChange) && !string.IsNullOrWhiteSpace(dialog.SelectedMode))
                             {
                                 await _modeManager.SwitchModeAsync(dialog.SelectedMode);
                                 _llmProvider?.UpdateSystemPrompt();
@@ -1367,7 +1367,7 @@ namespace DralaLio.ViewModels
                         }
                         else
                         {
-                            AddErrorMessage($"Failed to answer question: {error}");
+                            AddErrorMessage($"Failed to answer question: {message}");
                         }
                     }
                     else
@@ -2219,7 +2219,7 @@ Please either:
                 text,
                 type,
                 tags,
-                importance: importance
+                priority: importance
             );
 
             // Refresh context view
