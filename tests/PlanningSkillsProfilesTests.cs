@@ -55,13 +55,13 @@ public class PlanningSkillsProfilesTests : IDisposable
     }
 
     [Fact]
-    public void ShippedBaseProfileFiltersTools()
+    public void ShippedBaseProfileAllowsEveryToolIncludingNewOnes()
     {
         var statePath = Path.Combine(_dir, ".syvanix", "TaskProfileState.json");
         var manager = new TaskProfileManager(Path.Combine(AppContext.BaseDirectory, "TaskProfiles"), statePath, null, "base");
 
-        var tools = manager.FilterTools([new NamedTool("read_file"), new NamedTool("empty_tool"), new NamedTool("attempt_completion")]);
-        Assert.Equal(["read_file", "attempt_completion"], tools.Select(t => t.Name));
+        var tools = manager.FilterTools([new NamedTool("read_file"), new NamedTool("reverse_string")]);
+        Assert.Equal(["read_file", "reverse_string"], tools.Select(t => t.Name));
         Assert.Equal("base", manager.CurrentProfileName);
     }
 

@@ -4,7 +4,7 @@ namespace Syvanix;
 
 /// <summary>
 /// Chooses the task profile and keeps only the tools it allows.
-/// A profile is a text file {name}.txt in the profiles folder listing one allowed tool name a line.
+/// A profile is a text file {name}.txt in the profiles folder listing one allowed tool name a line; "*" allows every tool.
 /// The chosen profile persists in TaskProfileState.json.
 /// </summary>
 public class TaskProfileManager
@@ -43,7 +43,7 @@ public class TaskProfileManager
     /// </summary>
     public IEnumerable<ISyvanixTool> FilterTools(IEnumerable<ISyvanixTool> tools)
     {
-        if (_allowedTools == null)
+        if (_allowedTools == null || _allowedTools.Contains("*"))
             return tools;
 
         var allowed = tools.Where(tool => _allowedTools.Contains(tool.Name)).ToList();
