@@ -2323,8 +2323,8 @@ Please either:
                 ContextEntryViewModel researchEntryViewModel = null;
                 if (currentTask != null)
                 {
-                    var researchArtifactPath = $"RESEARCH_NOTES_{currentTask.Id}.json";
-                    var fullPath = Path.Combine(WorkingDirectory, researchArtifactPath);
+                    var fullPath = ResearchNoteHelper.GetNotesFilePath(currentTask.Id);
+                    var researchArtifactPath = Path.GetFileName(fullPath);
                     if (File.Exists(fullPath))
                     {
                         try

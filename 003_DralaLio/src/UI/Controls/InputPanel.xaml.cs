@@ -446,10 +446,10 @@ public partial class InputPanel : System.Windows.Controls.UserControl
     }
 
     /// <summary>
-    /// Replaces everything after the last '/' or '@' on the last line with the selected name. For
-    /// "/rea" the marker is at 0 and the prefix is "/", giving "/read_file". With no marker, as
-    /// when F1 opened the popup over plain text, it appends "/", the name and a space to the whole
-    /// text.
+    /// Replaces everything after the last '/' on the last line, or from the last '@' on (the "@"
+    /// names carry their own '@'), with the selected name. For "/rea" the marker is at 0 and the
+    /// prefix is "/", giving "/read_file"; "@ta" gives "@task". With no marker, as when F1
+    /// opened the popup over plain text, it appends "/", the name and a space to the whole text.
     /// </summary>
     private void CompleteAutocomplete()
     {
@@ -462,7 +462,7 @@ public partial class InputPanel : System.Windows.Controls.UserControl
                 var markerIndex = currentLine.LastIndexOfAny(new[] { '/', '@' });
                 if (markerIndex >= 0)
                 {
-                    var prefix = currentLine.Substring(0, markerIndex + 1);
+                    var prefix = currentLine.Substring(0, currentLine[markerIndex] == '@' ? markerIndex : markerIndex + 1);
                     lines[^1] = prefix + selectedItem.ToolName;
                     // Rejoining with "\n" restores the earlier lines unchanged, including any '\r'
                     // they kept.
