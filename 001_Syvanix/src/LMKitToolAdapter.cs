@@ -85,7 +85,7 @@ namespace Syvanix
         /// <summary>
         /// Converts a JsonElement to a dictionary.
         /// </summary>
-        private Dictionary<string, object> ConvertJsonElementToDictionary(JsonElement element)
+        internal static Dictionary<string, object> ConvertJsonElementToDictionary(JsonElement element)
         {
             var dict = new Dictionary<string, object>();
             
@@ -100,7 +100,7 @@ namespace Syvanix
         /// <summary>
         /// Converts a JsonElement to a .NET object.
         /// </summary>
-        private object ConvertJsonElement(JsonElement element)
+        private static object ConvertJsonElement(JsonElement element)
         {
             return element.ValueKind switch
             {
