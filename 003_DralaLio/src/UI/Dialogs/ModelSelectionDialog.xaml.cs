@@ -44,10 +44,10 @@ public partial class ModelSelectionDialog : Window
     /// <summary>
     /// Initializes a new instance of the ModelSelectionDialog class.
     /// </summary>
-    /// <param name="mode">Operation mode (StartupSelection, ModelNotFound, or DefaultModelSelection).</param>
+    /// <param name="mode">Operation mode (Startup or ModelNotFound).</param>
     /// <param name="configuration">Application configuration.</param>
     /// <param name="workingDirectory">Initial working directory path.</param>
-    /// <param name="defaultProfileName">Default LLM profile name to auto-select (for DefaultModelSelection mode).</param>
+    /// <param name="defaultProfileName">Default LLM profile name to auto-select (for Startup mode).</param>
     public ModelSelectionDialog(
         ModelSelectionMode mode, 
         IConfiguration configuration, 
@@ -64,7 +64,7 @@ public partial class ModelSelectionDialog : Window
     /// <param name="missingModelPath">Path to the missing model file (for ModelNotFound mode).</param>
     /// <param name="configuration">Application configuration.</param>
     /// <param name="workingDirectory">Initial working directory path.</param>
-    /// <param name="defaultProfileName">Default LLM profile name to auto-select (for DefaultModelSelection mode).</param>
+    /// <param name="defaultProfileName">Default LLM profile name to auto-select (for Startup mode).</param>
     private ModelSelectionDialog(
         ModelSelectionMode mode, 
         string? missingModelPath, 

@@ -4,7 +4,7 @@
  * settings, then merges in the user-added profiles from UserProfileManager, which replace settings
  * entries that have the same name. LMKit entries are checked against the disk relative to the
  * working folder; Ollama entries are always treated as usable. The list is then sorted, and in
- * Initial mode the default profile is moved to the top. SelectModelCommand stores the choice and
+ * Startup mode the default profile is moved to the top. SelectModelCommand stores the choice and
  * closes the owning window with a true dialog result, and BrowseWorkingDirectoryCommand updates
  * WorkingDirectory through change notification.
  */
@@ -48,7 +48,7 @@ namespace DralaLio.UI.Dialogs
         #region Properties
 
         /// <summary>
-        /// Gets the selection mode (Initial or ModelMissing).
+        /// Gets the selection mode (Startup or ModelNotFound).
         /// </summary>
         public ModelSelectionMode Mode { get; }
 
@@ -105,8 +105,8 @@ namespace DralaLio.UI.Dialogs
         /// </summary>
         public string WindowTitle => Mode switch
         {
-            ModelSelectionMode.Initial => "Select Profile",
-            ModelSelectionMode.ModelMissing => "Model Not Found",
+            ModelSelectionMode.Startup => "Select Profile",
+            ModelSelectionMode.ModelNotFound => "Model Not Found",
             _ => "Model Not Found"
         };
 
@@ -115,8 +115,8 @@ namespace DralaLio.UI.Dialogs
         /// </summary>
         public string TitleText => Mode switch
         {
-            ModelSelectionMode.Initial => "Select Profile",
-            ModelSelectionMode.ModelMissing => "Model Not Found",
+            ModelSelectionMode.Startup => "Select Profile",
+            ModelSelectionMode.ModelNotFound => "Model Not Found",
             _ => "Model Not Found"
         };
 
@@ -127,14 +127,14 @@ namespace DralaLio.UI.Dialogs
         {
             get
             {
-                // A single entry gets a specific message naming that profile. In ModelMissing mode
+                // A single entry gets a specific message naming that profile. In ModelNotFound mode
                 // that profile is described as the fallback and shown under the missing path;
                 // every other count, including zero, uses the generic prompt.
                 if (HasSingleModel)
                 {
                     return Mode switch
                     {
-                        ModelSelectionMode.Initial =>
+                        ModelSelectionMode.Startup =>
                             $"Profile \"{AvailableModels[0].ProfileName}\" is ready to use.",
                         _ =>
                             $"The configured model could not be found:\n{MissingModelPath}\n\n" +
@@ -144,7 +144,7 @@ namespace DralaLio.UI.Dialogs
 
                 return Mode switch
                 {
-                    ModelSelectionMode.Initial => "Please select a model profile to use:",
+                    ModelSelectionMode.Startup => "Please select a model profile to use:",
                     _ =>
                         $"The configured model could not be found:\n{MissingModelPath}\n\n" +
                         $"Please select a model to use:"
@@ -168,8 +168,8 @@ namespace DralaLio.UI.Dialogs
         /// <summary>
         /// Initializes a new instance of the ModelSelectionViewModel class.
         /// </summary>
-        /// <param name="mode">Selection mode (Initial or ModelMissing).</param>
-        /// <param name="missingModelPath">The original path that wasn't found (for ModelMissing mode).</param>
+        /// <param name="mode">Selection mode (Startup or ModelNotFound).</param>
+        /// <param name="missingModelPath">The original path that wasn't found (for ModelNotFound mode).</param>
         /// <param name="configuration">Application configuration.</param>
         /// <param name="workingDirectory">Initial working directory.</param>
         /// <param name="defaultProfileName">Default profile to pre-select (optional).</param>
@@ -183,7 +183,7 @@ namespace DralaLio.UI.Dialogs
             Window? window)
         {
             Mode = mode;
-            // Normalised to empty so the ModelMissing messages never interpolate null; in Initial
+            // Normalised to empty so the ModelNotFound messages never interpolate null; in Startup
             // mode the value is not shown.
             MissingModelPath = missingModelPath ?? string.Empty;
             _workingDirectory = workingDirectory;
@@ -315,10 +315,10 @@ namespace DralaLio.UI.Dialogs
             }
 
             // Pre-select default profile if specified
-            if (Mode == ModelSelectionMode.Initial && !string.IsNullOrWhiteSpace(defaultProfileName))
+            if (Mode == ModelSelectionMode.Startup && !string.IsNullOrWhiteSpace(defaultProfileName))
             {
                 // The lookup ignores case. A default name that matches nothing leaves the sorted
-                // order unchanged, and in ModelMissing mode the default is ignored entirely.
+                // order unchanged, and in ModelNotFound mode the default is ignored entirely.
                 var defaultModel = AvailableModels.FirstOrDefault(m =>
                     m.ProfileName.Equals(defaultProfileName, StringComparison.OrdinalIgnoreCase));
 
