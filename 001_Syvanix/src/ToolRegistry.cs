@@ -16,6 +16,7 @@ namespace Syvanix
         private TaskManager? _taskManager;
         private HistoryManager? _historyManager;
         private FollowUpManager? _followUpManager;
+        private IWorkingDirectoryProvider? _workingDirectoryProvider;
         private readonly string _toolsDirectory;
         private readonly ToolCompiler _toolCompiler;
 
@@ -137,6 +138,7 @@ namespace Syvanix
         /// <param name="workingDirectoryProvider">The working directory provider instance</param>
         public void SetWorkingDirectoryProvider(IWorkingDirectoryProvider workingDirectoryProvider)
         {
+            _workingDirectoryProvider = workingDirectoryProvider;
             _toolCompiler.SetWorkingDirectoryProvider(workingDirectoryProvider);
             Serilog.Log.Information("WorkingDirectoryProvider reference set in ToolRegistry");
         }
@@ -212,6 +214,22 @@ namespace Syvanix
             // Recompile and load tools
             var newTools = _toolCompiler.CompileAndLoadTools();
             var compilationErrors = new List<string>(_toolCompiler.CompilationErrors);
+
+            // Also the working directory's Tools folder, where new tools are written, as MainViewModel loads it at start:
+            // its tools override same-named ones
+            var workspaceToolsDirectory = _workingDirectoryProvider == null ? null : Path.Combine(_workingDirectoryProvider.WorkingDirectory, "Tools");
+            if (workspaceToolsDirectory != null && workspaceToolsDirectory != _toolsDirectory && Directory.Exists(workspaceToolsDirectory))
+            {
+                var workspaceCompiler = new ToolCompiler(workspaceToolsDirectory);
+                workspaceCompiler.SetWorkingDirectoryProvider(_workingDirectoryProvider!);
+                if (_taskManager != null) workspaceCompiler.SetTaskManager(_taskManager);
+                if (_historyManager != null) workspaceCompiler.SetHistoryManager(_historyManager);
+                if (GlobalRegistry.ModeManager != null) workspaceCompiler.SetModeManager(GlobalRegistry.ModeManager);
+                if (GlobalRegistry.PlanningWorkflowManager != null) workspaceCompiler.SetPlanningWorkflowManager(GlobalRegistry.PlanningWorkflowManager);
+                var workspaceTools = workspaceCompiler.CompileAndLoadTools();
+                compilationErrors.AddRange(workspaceCompiler.CompilationErrors);
+                newTools = newTools.Where(tool => workspaceTools.All(workspaceTool => workspaceTool.Name != tool.Name)).Concat(workspaceTools).ToList();
+            }
             
             // Filter tools if task profile manager is available
             if (_taskProfileManager != null)
