@@ -57,6 +57,8 @@ public partial class App : Application
             }
 
             splash.Show();
+            // The research notes and the code editor find the working folder through this variable.
+            Environment.SetEnvironmentVariable("SYVANIX_WORKING_DIRECTORY", selection.SelectedWorkingDirectory);
             var viewModel = new MainViewModel(selection.SelectedWorkingDirectory, selection.SelectedModel.ProfileName, null);
             MainWindow = new MainWindow(viewModel);
             ShutdownMode = ShutdownMode.OnMainWindowClose;

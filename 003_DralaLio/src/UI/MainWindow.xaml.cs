@@ -1,16 +1,16 @@
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Data;
 using System.Windows.Input;
 using DralaLio.ViewModels;
 
 namespace DralaLio.UI;
 
 /// <summary>
-/// The main window: menu, tasks, context, chat, input, tools, console and status line over a
-/// <see cref="MainViewModel"/>. It toggles full screen on the view model's request, scrolls the chat when asked,
-/// finds text in the chat (Ctrl+F) and tells the view model when it closes.
+/// The main window: menu, tasks, context, chat, input, code editor, assets, research notes, tools, console and
+/// status line over a <see cref="MainViewModel"/>. It toggles full screen on the view model's request, scrolls the
+/// chat when asked, shows the files tools change in the code editor, finds text in the chat (Ctrl+F) and tells the
+/// view model when it closes.
 /// </summary>
 public partial class MainWindow : Window
 {
@@ -21,8 +21,7 @@ public partial class MainWindow : Window
         InitializeComponent();
         _viewModel = viewModel;
         DataContext = viewModel;
-        // The view model also changes the chat from worker threads (its Task.Run paths); let the view follow them.
-        BindingOperations.EnableCollectionSynchronization(viewModel.ChatMessages, viewModel.ChatMessages);
+        viewModel.FileChanged += (_, change) => CodeEditor.DisplayFileChange(change);
         viewModel.RequestToggleFullScreen += (_, _) => ToggleFullScreen();
         viewModel.PropertyChanged += (_, e) =>
         {

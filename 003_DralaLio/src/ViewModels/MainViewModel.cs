@@ -85,6 +85,11 @@ namespace DralaLio.ViewModels
 
         public event EventHandler? RequestToggleFullScreen;
 
+        /// <summary>
+        /// Raised, on the tool's thread, with each file a tool wrote, created or edited, for the code editor.
+        /// </summary>
+        public event EventHandler<FileChangeEvent>? FileChanged;
+
         public string WorkingDirectory => _workingDirectory;
         public string ProviderName => _llmProvider?.ProviderName ?? "None";
         public string ModelName { get; private set; } = "Unknown";
@@ -1042,7 +1047,7 @@ namespace DralaLio.ViewModels
                     var processingMsg = ChatMessages.LastOrDefault(m => m.Type == ChatMessageType.Processing);
                     if (processingMsg != null)
                     {
-                        ChatMessages.Remove(processingMsg);
+                        Application.Current?.Dispatcher.BeginInvoke(new Action(() => ChatMessages.Remove(processingMsg)));
                     }
 
                     // Create a clarification message that shows options
@@ -1055,7 +1060,7 @@ namespace DralaLio.ViewModels
                         OriginalUserInput = message
                     };
 
-                    ChatMessages.Add(clarificationMessage);
+                    AddChatMessage(clarificationMessage);
                     
                     // Store the pending state
                     _pendingClarificationMessage = clarificationMessage;
@@ -1285,7 +1290,7 @@ namespace DralaLio.ViewModels
                 {
                     OriginalUserInput = message
                 };
-                ChatMessages.Add(errorMessage);
+                AddChatMessage(errorMessage);
                 StatusMessage = "LLM returned empty response";
                 ScrollToBottom = true;
             }
@@ -1295,7 +1300,7 @@ namespace DralaLio.ViewModels
 
                 if (TryCreateActionableLlmErrorMessage(ex, message, out var actionableMessage))
                 {
-                    ChatMessages.Add(actionableMessage);
+                    AddChatMessage(actionableMessage);
                     StatusMessage = "LLM access error";
                 }
                 else
@@ -2842,12 +2847,7 @@ Arrow Up/Down Navigate input history";
         {
             try
             {
-                if (string.IsNullOrWhiteSpace(toolEvent.ArgumentsJson)) return;
-
-                var args = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, object>>(toolEvent.ArgumentsJson);
-                if (args == null || !args.ContainsKey("file_path")) return;
-
-                var filePath = args["file_path"]?.ToString();
+                var filePath = TryGetToolTarget(toolEvent.ToolName, toolEvent.ArgumentsJson);
                 if (string.IsNullOrWhiteSpace(filePath)) return;
 
                 // Resolve full path if relative
@@ -2858,6 +2858,11 @@ Arrow Up/Down Navigate input history";
 
                 // Only track actual files (verify it exists)
                 if (!File.Exists(filePath)) return;
+
+                // Show the file as the tool left it in the code editor
+                FileChanged?.Invoke(this, new FileChangeEvent(filePath,
+                    toolEvent.ToolName == "edit_file" ? FileChangeDisplayType.Modified : FileChangeDisplayType.Created,
+                    File.ReadAllText(filePath), DateTime.Now));
 
                 var fileInfo = new FileInfo(filePath);
                 var category = CategorizeFile(filePath);
