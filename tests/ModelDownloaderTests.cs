@@ -40,7 +40,7 @@ public class ModelDownloaderTests
         Assert.Equal("catalog-model", await downloader.GetModelPathAsync("catalog-model", null, "catalog-model"));
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

@@ -1,6 +1,7 @@
 // Stand-in for an Ollama server (none can be had here): serves, on 127.0.0.1 only, the part of Ollama's
 // HTTP API that OllamaProvider calls, and answers chats by the reply rules of the LM-Kit stand-in.
-// Start: dotnet run --project stubs/Ollama -- --rules FILE [--port 11434]
+// Start: dotnet run --project stubs/Ollama -- --rules FILE [--port 11434] [--missing MODEL[,MODEL…]]
+// The rules' models stand for the registry; all are local at start except the --missing ones, which /api/pull fetches.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -8,9 +9,10 @@ using System.Text.Json.Nodes;
 using LMKit.Model;
 
 var builder = WebApplication.CreateBuilder(args);
-var rulesPath = builder.Configuration["rules"] ?? throw new ArgumentException("Usage: --rules FILE [--port 11434]");
+var rulesPath = builder.Configuration["rules"] ?? throw new ArgumentException("Usage: --rules FILE [--port 11434] [--missing MODEL[,MODEL…]]");
 var rules = ReplyRules.Load(rulesPath);
 var models = rules.Select(r => r.Model).OfType<string>().Distinct().ToList();
+var local = models.Except((builder.Configuration["missing"] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries)).ToHashSet();
 var modifiedAt = File.GetLastWriteTimeUtc(rulesPath);
 builder.WebHost.UseUrls($"http://127.0.0.1:{builder.Configuration["port"] ?? "11434"}");
 var app = builder.Build();
@@ -34,7 +36,7 @@ IResult Lines(IEnumerable<JsonObject> lines) => Results.Stream(async stream =>
 
 app.MapGet("/api/tags", () => new JsonObject
 {
-    ["models"] = new JsonArray(models.Select(model =>
+    ["models"] = new JsonArray(local.Select(model =>
     {
         var layer = Layer(model);
         return (JsonNode)new JsonObject
@@ -48,7 +50,7 @@ app.MapGet("/api/tags", () => new JsonObject
 app.MapPost("/api/show", async (HttpRequest request) =>
 {
     var model = Named(await Read(request));
-    if (!models.Contains(model)) return Error(404, $"model '{model}' not found");
+    if (!local.Contains(model)) return Error(404, $"model '{model}' not found");
     return Results.Json(new JsonObject
     {
         ["modelfile"] = "", ["parameters"] = "", ["template"] = "", ["details"] = Details(),
@@ -74,6 +76,7 @@ app.MapPost("/api/pull", async (HttpRequest request) =>
         lines.Add(new() { ["status"] = "verifying sha256 digest" });
         lines.Add(new() { ["status"] = "writing manifest" });
         lines.Add(new() { ["status"] = "success" });
+        local.Add(model);
     }
     if (Streams(body)) return Lines(lines);
     return Results.Json(lines[^1], statusCode: lines[^1]["error"] is null ? 200 : 500);
@@ -83,7 +86,7 @@ app.MapPost("/api/chat", async (HttpRequest request) =>
 {
     var body = await Read(request);
     var model = (string?)body["model"] ?? "";
-    if (!models.Contains(model)) return Error(404, $"model \"{model}\" not found, try pulling it first");
+    if (!local.Contains(model)) return Error(404, $"model \"{model}\" not found, try pulling it first");
 
     var messages = body["messages"]?.AsArray().OfType<JsonObject>().ToList() ?? [];
     var userIndex = messages.FindLastIndex(m => (string?)m["role"] == "user");
