@@ -1,29 +1,27 @@
-using System;
-using System.IO;
-using System.Threading;
-using System.Threading.Tasks;
-using LMKit.Global;
-using LMKit.Model;
-using LMKit.TextGeneration;
-using LMKit.TextGeneration.Chat;
-using LMKit.TextGeneration.Sampling;
 using Serilog;
 
 namespace Syvanix;
 
-public class LMKitClient
+/// <summary>
+/// What the LLM providers share: the system prompt (mode, task, context, coding instructions, working memory),
+/// the working memory file with its "## MEMORY UPDATE" sections, tool calls written as text, and one exchange
+/// with the model as the UI shows it ("Syvanix" thinking, then done) and the history keeps it.
+/// </summary>
+public abstract class LLMProviderBase : ILLMProvider
 {
-    private readonly LM _model;
-    private readonly MultiTurnConversation _conversation;
-    private readonly ToolRegistry _toolRegistry;
-    private readonly string _workingDirectory;
-    private readonly string _codingInstructionsPath;
-    private readonly string _workingMemoryPath;
-    private string _workingMemoryContent;
-    private readonly ModeManager _modeManager;
-    private readonly ContextManager _contextManager;
-    private readonly TaskManager _taskManager;
-    private readonly FollowUpManager _followUpManager;
+    /// <summary>The name under which the model's own activity is shown.</summary>
+    protected const string ModelActivityName = "Syvanix";
+
+    protected readonly ToolRegistry _toolRegistry;
+    protected readonly string _workingDirectory;
+    protected readonly string _codingInstructionsPath;
+    protected readonly string _workingMemoryPath;
+    protected string _workingMemoryContent;
+    protected readonly ModeManager _modeManager;
+    protected readonly ContextManager _contextManager;
+    protected readonly TaskManager _taskManager;
+    protected readonly FollowUpManager _followUpManager;
+    protected readonly HistoryManager _historyManager;
 
     private const string BaseSystemPrompt = @"You are Syvanix, an AI coding assistant.
 
@@ -55,7 +53,7 @@ COMMON-SENSE VALIDATION:
 
 Remember: Quality over speed. It's better to ask for clarification than to write incorrect code.";
 
-    public LMKitClient(string modelPathOrId, ToolRegistry toolRegistry, string workingDirectory, string codingInstructionsPath = "CodingInstructions.md", string workingMemoryPath = "WorkingMemory.md", ModeManager? modeManager = null, ContextManager? contextManager = null, TaskManager? taskManager = null, FollowUpManager? followUpManager = null)
+    protected LLMProviderBase(ToolRegistry toolRegistry, string workingDirectory, string codingInstructionsPath, string workingMemoryPath, ModeManager? modeManager, ContextManager? contextManager, TaskManager? taskManager, FollowUpManager? followUpManager, HistoryManager historyManager)
     {
         _toolRegistry = toolRegistry;
         _workingDirectory = workingDirectory;
@@ -66,104 +64,7 @@ Remember: Quality over speed. It's better to ask for clarification than to write
         _taskManager = taskManager ?? new TaskManager("Tasks.json");
         _followUpManager = followUpManager ?? new FollowUpManager("FollowUpQuestions.json");
         _workingMemoryContent = LoadWorkingMemory();
-
-        // Set the LM-Kit log level
-        Runtime.LogLevel = Runtime.LMKitLogLevel.Warning;
-
-        // Initialize the LM-Kit SDK
-        Runtime.Initialize();
-
-        Log.Information("Loading LM-Kit model: {ModelPathOrId}", modelPathOrId);
-        
-        // Check if it's a local file path
-        if (File.Exists(modelPathOrId) || modelPathOrId.StartsWith("file://"))
-        {
-            _model = new LM(new Uri(modelPathOrId), modelLoadingProgress: (float progress) =>
-            {
-                if (progress == 1.0f)
-                    Log.Information("Model loaded successfully from file");
-
-                return true; // Continue loading
-            });
-        }
-        else
-        {
-            _model = LM.LoadFromModelID(modelPathOrId, modelLoadingProgress: (float progress) =>
-            {
-                if (progress == 1.0f)
-                    Log.Information("Model loaded successfully from catalog");
-
-                return true; // Continue loading
-            });
-        }
-
-        // Verify that the model supports tool calling
-        if (_model.HasToolCalls)
-        {
-            Log.Information("Model supports tool calling: YES");
-        }
-        else
-        {
-            Log.Warning("Model does NOT support tool calling - tools may not work properly!");
-            Log.Warning("Consider using a model that supports function calling (e.g., GPT-OSS, Mistral, Qwen2.5+)");
-        }
-        
-        _conversation = new MultiTurnConversation(_model)
-        {
-            MaximumCompletionTokens = 4096,
-            SamplingMode = new RandomSampling()
-            {
-                Temperature = 0.8f
-            }
-        };
-
-        // Configure tool calling behavior
-        _conversation.ToolPolicy.Choice = LMKit.Agents.Tools.ToolChoice.Auto;
-        _conversation.ToolPolicy.MaxCallsPerTurn = 20;
-        
-        Log.Information("Tool calling policy configured: Choice=Auto, MaxCallsPerTurn=20");
-
-        // Subscribe to tool invocation events to verify tool calling behavior
-        _conversation.BeforeToolInvocation += (sender, e) =>
-        {
-            Log.Information("🔧 TOOL ABOUT TO BE INVOKED: {EventArgs}", e);
-        };
-
-        _conversation.AfterToolInvocation += (sender, e) =>
-        {
-            Log.Information("✅ TOOL COMPLETED: {EventArgs}", e);
-        };
-
-        // Subscribe to text completion events to see internal AI reasoning
-        _conversation.AfterTextCompletion += (sender, e) =>
-        {
-            switch (e.SegmentType)
-            {
-                case TextSegmentType.Thought:
-                    // This is the model's internal reasoning/thinking process
-                    Log.Debug("💭 INTERNAL REASONING: {Text}", e.Text);
-                    break;
-                case TextSegmentType.ToolInvocation:
-                    // This is the model's decision to call a tool
-                    Log.Information("🔧 TOOL INVOCATION TEXT: {Text}", e.Text);
-                    break;
-                case TextSegmentType.UserVisible:
-                    // This is what gets shown to the user
-                    Log.Debug("👤 USER VISIBLE: {Text}", e.Text);
-                    break;
-            }
-        };
-
-        // Build system prompt with coding instructions
-        UpdateSystemPrompt();
-
-        Log.Information("LMKitClient initialized with model: {ModelPath}, working directory: {WorkingDirectory}", 
-            modelPathOrId, workingDirectory);
-        Log.Information("Coding instructions loaded: {HasInstructions}", File.Exists(_codingInstructionsPath));
-        Log.Information("Working memory loaded: {MemorySize} characters", _workingMemoryContent.Length);
-        Log.Information("Current mode: {CurrentMode}", _modeManager.CurrentMode);
-        Log.Information("Context entries: {ContextCount}", _contextManager.Count);
-        Log.Information("Tasks: {TaskCount}", _taskManager.Tasks.Count);
+        _historyManager = historyManager;
     }
 
     public ModeManager ModeManager => _modeManager;
@@ -171,63 +72,71 @@ Remember: Quality over speed. It's better to ask for clarification than to write
     public TaskManager TaskManager => _taskManager;
     public FollowUpManager FollowUpManager => _followUpManager;
 
-    public async Task<string> SendMessageAsync(string userMessage, CancellationToken cancellationToken = default)
+    public abstract string ProviderName { get; }
+
+    public abstract Task<string> SendMessageAsync(string message, CancellationToken cancellationToken = default, bool printOutput = true);
+
+    public abstract void UpdateSystemPrompt();
+
+    public abstract void RegisterTools();
+
+    /// <summary>
+    /// One exchange with the model: shows "Syvanix" thinking before <paramref name="askModel"/> and done (or failed)
+    /// after it when <paramref name="printOutput"/> is set, throws <see cref="EmptyLLMResponseException"/> on an
+    /// empty reply, cuts the reply's memory update into the working memory and logs the interaction, with the
+    /// tool calls run meanwhile, to the history.
+    /// </summary>
+    protected async Task<string> RunExchangeAsync(string userMessage, bool printOutput, Func<Task<string?>> askModel)
     {
-        string enhancedMessage = userMessage +
-            " (Note: If you need functionality you don't have, prefer using the create_tool tool to create a custom C# tool rather than invoking Python or other external scripts.)";
-        
-        Log.Information("Sending message: {Message}", userMessage);
-        
+        var toolCalls = new List<ToolActivityEvent>();
+        void Record(ToolActivityEvent activity)
+        {
+            if (activity.ToolName != ModelActivityName && activity.Type is ToolActivityType.Completed or ToolActivityType.Failed)
+                toolCalls.Add(activity);
+        }
+
+        if (printOutput)
+            ToolActivityNotifier.Notify(new ToolActivityEvent(ModelActivityName, ToolActivityType.Thinking));
+        ToolActivityNotifier.Activity += Record;
         try
         {
-            // Run the blocking Submit call on a background thread with 10-minute timeout
-            using var timeoutCts = new CancellationTokenSource(TimeSpan.FromMinutes(10));
-            using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeoutCts.Token);
-            
-            var result = await Task.Run(() => 
-                _conversation.Submit(enhancedMessage, cancellationToken: default), 
-                linkedCts.Token);
-            var response = result.Completion ?? "No response generated";
+            var response = await askModel();
+            if (string.IsNullOrWhiteSpace(response))
+                throw new EmptyLLMResponseException("The model returned an empty response.");
 
-            Log.Information("Received response: {Length} characters", response.Length);
-            
-            // Check if the response contains memory updates
             response = await ProcessMemoryUpdate(response);
-            
+            await _historyManager.LogInteractionAsync(userMessage, response,
+                string.Join("\n", toolCalls.Select(c => $"- {c.ToolName} {c.Arguments}")),
+                string.Join("\n", toolCalls.Select(c => $"- {c.ToolName}: {c.Result ?? c.Error}")));
+            if (printOutput)
+                ToolActivityNotifier.Notify(new ToolActivityEvent(ModelActivityName, ToolActivityType.AfterExecute));
             return response;
-        }
-        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
-        {
-            Log.Warning("Message processing was cancelled by user");
-            return "Error: Request was cancelled.";
-        }
-        catch (OperationCanceledException)
-        {
-            Log.Error("Message processing timed out after 10 minutes");
-            return "Error: The request timed out. The model took too long to respond. Try simplifying your request or breaking it into smaller steps.";
         }
         catch (Exception ex)
         {
-            Log.Error(ex, "Error during message processing");
-            return $"Error: {ex.Message}";
+            if (printOutput)
+                ToolActivityNotifier.Notify(new ToolActivityEvent(ModelActivityName, ToolActivityType.ExecutionFailed, ex.Message));
+            throw;
+        }
+        finally
+        {
+            ToolActivityNotifier.Activity -= Record;
         }
     }
 
-    public void ClearHistory()
+    /// <summary>
+    /// Runs the tool calls that <paramref name="reply"/> writes as text, found by <paramref name="patterns"/>,
+    /// through the tool registry; returns each call's tool name and result (none when the reply has no call).
+    /// </summary>
+    protected async Task<List<(string ToolName, string Result)>> RunTextToolCallsAsync(string reply, IEnumerable<ToolCallPattern> patterns)
     {
-        _conversation.ClearHistory();
-        UpdateSystemPrompt(); // Reapply system prompt after clearing
-        Log.Information("Chat history cleared (system prompt, mode, context, and memory preserved)");
+        var results = new List<(string, string)>();
+        foreach (var (toolName, arguments) in ToolCallPattern.FindToolCalls(reply, patterns))
+            results.Add((toolName, await _toolRegistry.ExecuteToolAsync(toolName, arguments!)));
+        return results;
     }
 
-    public void UpdateSystemPrompt()
-    {
-        _conversation.SystemPrompt = BuildSystemPrompt();
-        Log.Information("System prompt updated with mode: {Mode}, context entries: {Count}, task: {HasTask}", 
-            _modeManager.CurrentMode, _contextManager.Count, _taskManager.CurrentTask != null);
-    }
-
-    private string BuildSystemPrompt()
+    protected string BuildSystemPrompt()
     {
         var promptBuilder = new System.Text.StringBuilder();
         
@@ -337,7 +246,7 @@ Remember: Quality over speed. It's better to ask for clarification than to write
         }
     }
 
-    private async Task<string> ProcessMemoryUpdate(string response)
+    protected async Task<string> ProcessMemoryUpdate(string response)
     {
         const string memoryUpdateMarker = "## MEMORY UPDATE";
         
@@ -390,15 +299,5 @@ Remember: Quality over speed. It's better to ask for clarification than to write
         
         await SaveWorkingMemory(newMemory);
         Log.Information("Added user content to working memory: {Size} characters (will be available after restart)", content.Length);
-    }
-
-    public void RegisterTools()
-    {
-        foreach (var tool in _toolRegistry.Tools)
-        {
-            var lmKitTool = new LMKitToolAdapter(tool, _toolRegistry);
-            _conversation.Tools.Register(lmKitTool);
-            Log.Information("Registered tool with LM-Kit: {ToolName}", tool.Name);
-        }
     }
 }
