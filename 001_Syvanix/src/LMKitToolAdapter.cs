@@ -46,9 +46,6 @@ namespace Syvanix
             {
                 Log.Information("🔧 TOOL INVOKED: {ToolName} with arguments: {Arguments}", Name, arguments);
 
-                // Notify tool activity started
-                ToolActivityNotifier.Notify(new ToolActivityEvent(Name, ToolActivityType.Invoked, Arguments: arguments));
-
                 // Parse arguments
                 Dictionary<string, object> arguments_dict;
                 if (string.IsNullOrWhiteSpace(arguments) || arguments == "{}")
@@ -61,13 +58,10 @@ namespace Syvanix
                     arguments_dict = ConvertJsonElementToDictionary(jsonDoc);
                 }
 
-                // Execute tool using the registry
+                // Execute tool using the registry, which notifies its activity (invoked, completed with the result, failed)
                 var result = await _toolRegistry.ExecuteToolAsync(Name, arguments_dict);
 
                 Log.Information("✅ TOOL COMPLETED: {ToolName} returned: {Result}", Name, result?.Substring(0, Math.Min(200, result?.Length ?? 0)));
-
-                // Notify tool completed
-                ToolActivityNotifier.Notify(new ToolActivityEvent(Name, ToolActivityType.Completed, Arguments: arguments));
 
                 return result;
             }
