@@ -50,6 +50,7 @@ public class OllamaProvider : LLMProviderBase
         SelfImprovementManager? selfImprovementManager, bool supportsNativeToolCalling)
         : base(toolRegistry, workingDirectory, codingInstructionsPath, workingMemoryPath, modeManager, contextManager, taskManager, followUpManager, historyManager)
     {
+        // The task profile needs nothing here: the tool registry holds only the tools it lets through.
         _http = new HttpClient { BaseAddress = new Uri(endpoint.TrimEnd('/') + "/"), Timeout = TimeSpan.FromMinutes(10) };
         _model = model;
         _supportsNativeToolCalling = supportsNativeToolCalling;
@@ -107,8 +108,7 @@ public class OllamaProvider : LLMProviderBase
                     var results = await RunTextToolCallsAsync(reply, TextToolCallPatterns);
                     if (results.Count == 0)
                         return reply;
-                    foreach (var (name, result) in results)
-                        _messages.Add(new JsonObject { ["role"] = "user", ["content"] = $"Result of {name}:\n{result}" });
+                    _messages.Add(new JsonObject { ["role"] = "user", ["content"] = string.Join("\n\n", results.Select(r => $"Result of {r.ToolName}:\n{r.Result}")) });
                 }
             }
             Log.Warning("Ollama: the model still called tools after {Rounds} rounds; its last reply is taken", MaxToolRounds);
