@@ -179,8 +179,8 @@ public class OllamaProvider : LLMProviderBase
                 var completed = (long?)progress["completed"] ?? 0;
                 var start = layerStarts.TryGetValue(digest, out var known) ? known : layerStarts[digest] = (completed, clock.Elapsed);
                 var speed = (completed - start.Completed) / Math.Max((clock.Elapsed - start.Time).TotalSeconds, 0.001);
-                var remaining = TimeSpan.FromSeconds(speed > 0 ? (total - completed) / speed : 0);
-                status = $"{status} {completed * 100 / total}% {Size(completed)} / {Size(total)} {Size(speed)}/s {Duration(remaining)}";
+                status = $"{status} {completed * 100 / total}% {Size(completed)} / {Size(total)}"
+                    + (speed > 0 ? $" {Size(speed)}/s {Duration(TimeSpan.FromSeconds((total - completed) / speed))}" : "");
             }
             ReportProgress(status, isComplete: status == "success", isError: false);
         }
