@@ -1,3 +1,4 @@
+using System.IO;
 /*
  * The user's own model profiles, kept in user-profiles.json beside appsettings.json (the program's current
  * directory): one JSON object, a profile name to that profile's settings (Provider, ModelName, Endpoint,
