@@ -439,6 +439,8 @@ public class FollowUpManager
             }
 
             _activeQuestion = null;
+            _answerCompletionSource?.TrySetCanceled();
+            _answerCompletionSource = null;
             Log.Information("Cleared active question");
             return "✓ Active question cleared";
         }

@@ -159,6 +159,11 @@ namespace Syvanix
             {
                 RegisterToolAlias("execute_shell", "execute_command");
             }
+            // The code names these tools two ways
+            if (tool.Name == "ask_followup_question")
+                RegisterToolAlias("ask_follow_up", "ask_followup_question");
+            if (tool.Name == "update_task_items")
+                RegisterToolAlias("update_todo_list", "update_task_items");
         }
         
         /// <summary>
@@ -228,6 +233,8 @@ namespace Syvanix
             
             // Register execute_shell alias AFTER tools are reloaded
             RegisterToolAlias("execute_shell", "execute_command");
+            RegisterToolAlias("ask_follow_up", "ask_followup_question");
+            RegisterToolAlias("update_todo_list", "update_task_items");
             
             // Update tools in the LLM provider
             if (_llmProvider != null)
