@@ -1,10 +1,10 @@
-using System.IO;
 /*
  * The user's own model profiles, kept in user-profiles.json beside appsettings.json (the program's current
  * directory): one JSON object, a profile name to that profile's settings (Provider, ModelName, Endpoint,
  * SupportsNativeToolCalling, ModelPath, DownloadUrl, ModelUrl, CodingRating, FileSize, RAMRequirement).
  * A user profile takes the place of the settings profile of the same name.
  */
+using System.IO;
 using System.Text.Json.Nodes;
 
 namespace DralaLio.Core;
