@@ -61,6 +61,12 @@ public partial class App : Application
             Environment.SetEnvironmentVariable("SYVANIX_WORKING_DIRECTORY", selection.SelectedWorkingDirectory);
             var viewModel = new MainViewModel(selection.SelectedWorkingDirectory, selection.SelectedModel.ProfileName, null);
             MainWindow = new MainWindow(viewModel);
+            // execute_command asks here, from its own thread, when a running command waits for input.
+            CommandPrompt.Handler = (command, promptText, fullOutput, suggestedResponses) => Dispatcher.Invoke(() =>
+            {
+                var dialog = new CommandPromptDialog(command, promptText, fullOutput, suggestedResponses) { Owner = MainWindow };
+                return dialog.ShowDialog() == true ? dialog.UserResponse : null;
+            });
             ShutdownMode = ShutdownMode.OnMainWindowClose;
             MainWindow.Show();
         }
