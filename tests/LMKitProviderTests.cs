@@ -61,12 +61,16 @@ public class LMKitProviderTests : IDisposable
     }
 
     [Fact]
-    public async Task MemoryUpdate_IsSavedToWorkingMemory_AndCutFromTheReply()
+    public async Task MemoryUpdate_IsSavedToWorkingMemory_AndCutFromTheReply_KeepingRememberedNotes()
     {
-        var provider = CreateProvider(_host, [new { match = "tabs", reply = "Noted.\n## MEMORY UPDATE\nThe user prefers tabs." }]);
+        var provider = CreateProvider(_host, [new { match = "tabs", reply = "Noted.\n## MEMORY UPDATE\nThe user prefers tabs." },
+            new { match = "xunit", tool = "remember", arguments = new { content = "Project uses xunit" }, reply = "{result}" }]);
 
+        await provider.SendMessageAsync("note: xunit");
         Assert.Equal("Noted.", await provider.SendMessageAsync("I like tabs"));
-        Assert.Contains("The user prefers tabs.", File.ReadAllText(_host.PathOf(".syvanix/WorkingMemory.md")));
+        var memory = File.ReadAllText(_host.PathOf(".syvanix/WorkingMemory.md"));
+        Assert.Contains("Project uses xunit", memory);
+        Assert.Contains("The user prefers tabs.", memory);
     }
 
     [Fact]

@@ -8,8 +8,8 @@ using Syvanix.Core;
 namespace Syvanix.Tools;
 
 /// <summary>
-/// Adds a note to the working memory (.syvanix/WorkingMemory.md), which the provider puts into its system prompt,
-/// and has the provider rebuild that prompt.
+/// Adds a note to the working memory (the provider's, else .syvanix/WorkingMemory.md), which the provider puts into
+/// its system prompt, and has the provider rebuild that prompt.
 /// </summary>
 public class RememberTool : ISyvanixTool
 {
@@ -42,6 +42,14 @@ public class RememberTool : ISyvanixTool
         var content = parameters.GetValueOrDefault("content")?.ToString();
         if (string.IsNullOrWhiteSpace(content))
             return "ERROR: content is required";
+
+        // The provider keeps the working memory it puts into its system prompt: add the note there.
+        if (_llmProvider is LLMProviderBase provider)
+        {
+            await provider.AddToWorkingMemory(content);
+            provider.UpdateSystemPrompt();
+            return "✓ Stored in working memory";
+        }
 
         var path = Path.Combine(_workingDirectoryProvider.WorkingDirectory, ".syvanix", "WorkingMemory.md");
         Directory.CreateDirectory(Path.GetDirectoryName(path));
