@@ -61,15 +61,7 @@ public class CreateFileTool : ISyvanixTool
         Directory.CreateDirectory(Path.GetDirectoryName(fullPath)!);
         await File.WriteAllTextAsync(fullPath, content);
 
-        if (_modeManager.CurrentMode == "architect" && Path.GetExtension(fullPath).Equals(".md", StringComparison.OrdinalIgnoreCase))
-        {
-            await _planningWorkflowManager.RecordPlanAsync(fullPath);
-            if (_taskManager.CurrentTask is { } task && !task.ArchitectureArtifacts.Contains(fullPath))
-            {
-                task.ArchitectureArtifacts.Add(fullPath);
-                await _taskManager.UpdateTaskAsync(task);
-            }
-        }
+        await _planningWorkflowManager.RecordIfArchitectureDocumentAsync(fullPath, _modeManager, _taskManager);
 
         return $"Created {filePath}";
     }

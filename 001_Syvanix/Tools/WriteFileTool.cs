@@ -57,15 +57,7 @@ public class WriteFileTool : ISyvanixTool
         BackupManager.CreateBackup(fullPath, "before_write");
         await File.WriteAllTextAsync(fullPath, content);
 
-        if (_modeManager.CurrentMode == "architect" && Path.GetExtension(fullPath).Equals(".md", StringComparison.OrdinalIgnoreCase))
-        {
-            await _planningWorkflowManager.RecordPlanAsync(fullPath);
-            if (_taskManager.CurrentTask is { } task && !task.ArchitectureArtifacts.Contains(fullPath))
-            {
-                task.ArchitectureArtifacts.Add(fullPath);
-                await _taskManager.UpdateTaskAsync(task);
-            }
-        }
+        await _planningWorkflowManager.RecordIfArchitectureDocumentAsync(fullPath, _modeManager, _taskManager);
 
         return $"Wrote {content.Length} characters to {filePath}";
     }

@@ -63,6 +63,23 @@ public class PlanningWorkflowManager
     }
 
     /// <summary>
+    /// Records a markdown document that a file tool writes in architect mode as the plan, linked to the current
+    /// task's architecture artifacts. Other files, and files written in other modes, are no plan.
+    /// </summary>
+    public async Task RecordIfArchitectureDocumentAsync(string filePath, ModeManager modeManager, TaskManager taskManager)
+    {
+        if (modeManager.CurrentMode != "architect" || !Path.GetExtension(filePath).Equals(".md", StringComparison.OrdinalIgnoreCase))
+            return;
+
+        await RecordPlanAsync(filePath);
+        if (taskManager.CurrentTask is { } task && !task.ArchitectureArtifacts.Contains(filePath))
+        {
+            task.ArchitectureArtifacts.Add(filePath);
+            await taskManager.UpdateTaskAsync(task);
+        }
+    }
+
+    /// <summary>
     /// Marks the current plan as approved.
     /// </summary>
     public async Task ApprovePlanAsync()
