@@ -1,6 +1,4 @@
 using System.Text;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using Serilog;
 
 namespace Syvanix;
@@ -37,15 +35,6 @@ public class ContextEntry
 /// </summary>
 public class ContextManager
 {
-    private static readonly JsonSerializerOptions JsonOptions = new()
-    {
-        WriteIndented = true,
-        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
-        PropertyNameCaseInsensitive = true,
-        ReadCommentHandling = JsonCommentHandling.Skip,
-        Converters = { new JsonStringEnumConverter() }
-    };
-
     private readonly SemaphoreSlim _lock = new(1, 1);
     private readonly string _contextJsonPath;
     private readonly string _contextMdPath;
@@ -60,18 +49,8 @@ public class ContextManager
     {
         _contextJsonPath = contextJsonPath;
         _contextMdPath = contextMdPath;
-        try
-        {
-            if (File.Exists(_contextJsonPath))
-            {
-                _entries.AddRange(JsonSerializer.Deserialize<List<ContextEntry>>(File.ReadAllText(_contextJsonPath), JsonOptions) ?? []);
-            }
-            Log.Information("Loaded {Count} context entries from {Path}", _entries.Count, _contextJsonPath);
-        }
-        catch (Exception ex)
-        {
-            Log.Warning(ex, "Failed to load context entries from {Path}, starting with empty list", _contextJsonPath);
-        }
+        _entries.AddRange(JsonStateFile.Load<List<ContextEntry>>(_contextJsonPath) ?? []);
+        Log.Information("Loaded {Count} context entries from {Path}", _entries.Count, _contextJsonPath);
     }
 
     /// <summary>
@@ -144,8 +123,7 @@ public class ContextManager
         try
         {
             change();
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_contextJsonPath))!);
-            await File.WriteAllTextAsync(_contextJsonPath, JsonSerializer.Serialize(_entries, JsonOptions));
+            await JsonStateFile.SaveAsync(_contextJsonPath, _entries);
             await File.WriteAllTextAsync(_contextMdPath, Format("# Context", _entries));
         }
         finally

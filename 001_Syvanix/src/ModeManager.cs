@@ -1,5 +1,3 @@
-using System.Text.Json;
-using System.Text.Json.Nodes;
 using Serilog;
 
 namespace Syvanix;
@@ -55,22 +53,12 @@ public class ModeManager
     public ModeManager(string modeStatePath)
     {
         _modeStatePath = modeStatePath;
-        try
+        string? savedMode = JsonStateFile.Load<ModeState>(_modeStatePath)?.CurrentMode;
+        if (savedMode != null && Modes.TryGetValue(savedMode, out ModeInfo? mode))
         {
-            if (File.Exists(_modeStatePath))
-            {
-                string? savedMode = JsonNode.Parse(File.ReadAllText(_modeStatePath))?["currentMode"]?.GetValue<string>();
-                if (savedMode != null && Modes.TryGetValue(savedMode, out ModeInfo? mode))
-                {
-                    CurrentMode = mode.Slug;
-                }
-            }
-            Log.Information("Mode manager started in {Mode} mode ({Path})", CurrentMode, _modeStatePath);
+            CurrentMode = mode.Slug;
         }
-        catch (Exception ex)
-        {
-            Log.Warning(ex, "Failed to load mode state from {Path}, using {Mode} mode", _modeStatePath, CurrentMode);
-        }
+        Log.Information("Mode manager started in {Mode} mode ({Path})", CurrentMode, _modeStatePath);
     }
 
     /// <summary>
@@ -91,10 +79,14 @@ public class ModeManager
 
         string oldMode = CurrentMode;
         CurrentMode = mode.Slug;
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_modeStatePath))!);
-        await File.WriteAllTextAsync(_modeStatePath, JsonSerializer.Serialize(new { currentMode = CurrentMode }));
+        await JsonStateFile.SaveAsync(_modeStatePath, new ModeState { CurrentMode = CurrentMode });
         Log.Information("Switched mode: {OldMode} → {NewMode}", oldMode, CurrentMode);
         ModeChanged?.Invoke(oldMode, CurrentMode);
         return $"✓ Switched to {mode.Name} mode: {mode.Description}";
+    }
+
+    private sealed class ModeState
+    {
+        public string? CurrentMode { get; set; }
     }
 }

@@ -1,5 +1,4 @@
 using System.Text;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 using Serilog;
 
@@ -11,40 +10,20 @@ namespace Syvanix;
 /// </summary>
 public class TaskManager
 {
-    private static readonly JsonSerializerOptions JsonOptions = new()
-    {
-        WriteIndented = true,
-        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
-        PropertyNameCaseInsensitive = true
-    };
-
     // "- [ ] item", "- [x] item", "- [-] item", indented by two spaces a level
     private static readonly Regex TodoLinePattern = new(@"^( *)- \[([ xX-])\] ?(.*)$");
 
     private readonly SemaphoreSlim _lock = new(1, 1);
     private readonly string _tasksJsonPath;
-    private readonly TaskManagerState _state = new();
+    private readonly TaskManagerState _state;
 
     public event EventHandler? TasksChanged;
 
     public TaskManager(string tasksJsonPath)
     {
         _tasksJsonPath = tasksJsonPath;
-        if (!File.Exists(tasksJsonPath))
-        {
-            Log.Information("Tasks file not found at {Path}, starting with no tasks", tasksJsonPath);
-            return;
-        }
-
-        try
-        {
-            _state = JsonSerializer.Deserialize<TaskManagerState>(File.ReadAllText(tasksJsonPath), JsonOptions) ?? new();
-            Log.Information("Loaded {Count} tasks from {Path}", _state.Tasks.Count, tasksJsonPath);
-        }
-        catch (Exception ex)
-        {
-            Log.Warning(ex, "Failed to load tasks from {Path}, starting with no tasks", tasksJsonPath);
-        }
+        _state = JsonStateFile.Load<TaskManagerState>(tasksJsonPath) ?? new();
+        Log.Information("Loaded {Count} tasks from {Path}", _state.Tasks.Count, tasksJsonPath);
     }
 
     /// <summary>Snapshot of all tasks, oldest first.</summary>
@@ -222,8 +201,7 @@ public class TaskManager
                 return false;
             }
 
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_tasksJsonPath))!);
-            await File.WriteAllTextAsync(_tasksJsonPath, JsonSerializer.Serialize(_state, JsonOptions));
+            await JsonStateFile.SaveAsync(_tasksJsonPath, _state);
         }
         finally
         {
