@@ -30,6 +30,9 @@ public class CommandAndWorkflowToolsTests(ToolHost host) : IClassFixture<ToolHos
             Assert.StartsWith("EXIT CODE: 0", result);
             Assert.EndsWith("Name? [y/n] hi Ada\nAgain? input closed\n", result);
             Assert.Equal(["Name? [y/n] | y,n", "Again? | "], prompts);
+            // A command that reads without a prompt gets its input closed, as without a handler
+            Assert.EndsWith("no input\n", await host.RunAsync("execute_command", ("command", "read line || echo 'no input'")).WaitAsync(TimeSpan.FromSeconds(30)));
+            Assert.Equal(2, prompts.Count);
         }
         finally
         {

@@ -34,6 +34,7 @@ public class TaskTests : IDisposable
         Assert.False(await manager.UpdateTaskItemsAsync("missing", items));
         Assert.Equal(6, changes);
 
+        Assert.Contains("\"in_progress\"", File.ReadAllText(tasksJsonPath)); // item statuses as the model writes them
         var reloaded = new TaskManager(tasksJsonPath);
         var current = reloaded.CurrentTask!;
         Assert.Equal(2, reloaded.Tasks.Count);

@@ -91,17 +91,24 @@ public class ExecuteCommandTool : ISyvanixTool
         var reading = Task.WhenAll(ReadAsync(process.StandardOutput), ReadAsync(process.StandardError));
         var exited = process.WaitForExitAsync();
 
-        // While the command runs, output that stalls mid-line is a prompt: the handler answers it once
+        // While the command runs, output that stalls mid-line is a prompt: the handler answers it once. Output that
+        // stalls after a whole line (or none) is no prompt: the input is closed, as a command without a handler gets none.
         var answeredLength = -1;
         while (handler != null && await Task.WhenAny(exited, Task.Delay(250)) != exited)
         {
             string text;
             lock (output)
             {
-                if (sinceOutput.Elapsed < PromptIdleTime || output.Length == answeredLength || output.Length == 0 || output[^1] == '\n')
+                if (sinceOutput.Elapsed < PromptIdleTime || output.Length == answeredLength)
                     continue;
                 text = output.ToString();
                 answeredLength = text.Length;
+            }
+            if (text.Length == 0 || text[^1] == '\n')
+            {
+                process.StandardInput.Close();
+                handler = null;
+                continue;
             }
             var promptText = text[(text.LastIndexOf('\n') + 1)..].Trim();
             var choices = ChoicesPattern.Matches(promptText).LastOrDefault()?.Groups[1].Value.Split('/').Select(choice => choice.Trim()).ToArray() ?? [];

@@ -1,11 +1,13 @@
 using System.Text;
+using System.Text.Json.Serialization;
 using Serilog;
 
 namespace Syvanix;
 
 /// <summary>
-/// Kinds of context entry.
+/// Kinds of context entry, kept by name in Context.json.
 /// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter<ContextCategory>))]
 public enum ContextCategory
 {
     General,
@@ -89,7 +91,7 @@ public class ContextManager
     /// </summary>
     public async Task<List<ContextEntry>> GetEntriesAsync()
     {
-        await _lock.WaitAsync();
+        await _lock.WaitAsync().ConfigureAwait(false);
         try
         {
             return _entries.ToList();
@@ -119,12 +121,12 @@ public class ContextManager
 
     private async Task UpdateAsync(Action change)
     {
-        await _lock.WaitAsync();
+        await _lock.WaitAsync().ConfigureAwait(false);
         try
         {
             change();
-            await JsonStateFile.SaveAsync(_contextJsonPath, _entries);
-            await File.WriteAllTextAsync(_contextMdPath, Format("# Context", _entries));
+            await JsonStateFile.SaveAsync(_contextJsonPath, _entries).ConfigureAwait(false);
+            await File.WriteAllTextAsync(_contextMdPath, Format("# Context", _entries)).ConfigureAwait(false);
         }
         finally
         {

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using Serilog;
 
 namespace Syvanix;
@@ -14,8 +13,7 @@ internal static class JsonStateFile
         WriteIndented = true,
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
         PropertyNameCaseInsensitive = true,
-        ReadCommentHandling = JsonCommentHandling.Skip,
-        Converters = { new JsonStringEnumConverter() }
+        ReadCommentHandling = JsonCommentHandling.Skip
     };
 
     /// <summary>Loads the file, or returns null when it is missing or unreadable.</summary>

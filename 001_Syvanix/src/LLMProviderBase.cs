@@ -81,7 +81,7 @@ Remember: Quality over speed. It's better to ask for clarification than to write
     public abstract void RegisterTools();
 
     /// <summary>
-    /// One exchange with the model: shows "Syvanix" thinking before <paramref name="askModel"/> and done (or failed)
+    /// One exchange with the model, on a freshly built system prompt: shows "Syvanix" thinking before <paramref name="askModel"/> and done (or failed)
     /// after it when <paramref name="printOutput"/> is set, throws <see cref="EmptyLLMResponseException"/> on an
     /// empty reply, cuts the reply's memory update into the working memory and logs the interaction, with the
     /// tool calls run meanwhile, to the history.
@@ -95,6 +95,7 @@ Remember: Quality over speed. It's better to ask for clarification than to write
                 toolCalls.Add(activity);
         }
 
+        UpdateSystemPrompt(); // the current task, context and memory may have changed since the last exchange
         if (printOutput)
             ToolActivityNotifier.Notify(new ToolActivityEvent(ModelActivityName, ToolActivityType.Thinking));
         ToolActivityNotifier.Activity += Record;

@@ -35,11 +35,12 @@ public class LMKitProvider : LLMProviderBase
 
         Log.Information("Loading LM-Kit model: {ModelPathOrId}", modelPathOrId);
         
-        // A relative model file's path is taken from the working directory, else from the current directory
-        if (!modelPathOrId.StartsWith("file://") && File.Exists(Path.Combine(workingDirectory, modelPathOrId)))
-            modelPathOrId = Path.GetFullPath(Path.Combine(workingDirectory, modelPathOrId));
-        else if (File.Exists(modelPathOrId))
+        // A relative model file's path is taken from the current directory (where MainViewModel checked it), else
+        // from the working directory
+        if (File.Exists(modelPathOrId))
             modelPathOrId = Path.GetFullPath(modelPathOrId);
+        else if (!modelPathOrId.StartsWith("file://") && File.Exists(Path.Combine(workingDirectory, modelPathOrId)))
+            modelPathOrId = Path.GetFullPath(Path.Combine(workingDirectory, modelPathOrId));
 
         // Check if it's a local file path
         if (File.Exists(modelPathOrId) || modelPathOrId.StartsWith("file://"))

@@ -156,11 +156,11 @@ public class SelfImprovementManager
         if (string.IsNullOrWhiteSpace(answer))
             return false;
 
-        await _lock.WaitAsync();
+        await _lock.WaitAsync().ConfigureAwait(false);
         try
         {
             problem.Solution = new ProblemSolution { Description = answer.Trim(), DiscoveredAt = DateTime.UtcNow };
-            await JsonStateFile.SaveAsync(_problemsPath, _problems);
+            await JsonStateFile.SaveAsync(_problemsPath, _problems).ConfigureAwait(false);
         }
         finally
         {

@@ -193,7 +193,7 @@ public class TaskManager
     /// </summary>
     private async Task<bool> SaveChangeAsync(Func<bool> change)
     {
-        await _lock.WaitAsync();
+        await _lock.WaitAsync().ConfigureAwait(false);
         try
         {
             if (!change())
@@ -201,7 +201,7 @@ public class TaskManager
                 return false;
             }
 
-            await JsonStateFile.SaveAsync(_tasksJsonPath, _state);
+            await JsonStateFile.SaveAsync(_tasksJsonPath, _state).ConfigureAwait(false);
         }
         finally
         {

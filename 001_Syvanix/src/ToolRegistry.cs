@@ -229,6 +229,7 @@ namespace Syvanix
                 workspaceCompiler.SetWorkingDirectoryProvider(_workingDirectoryProvider!);
                 if (_taskManager != null) workspaceCompiler.SetTaskManager(_taskManager);
                 if (_historyManager != null) workspaceCompiler.SetHistoryManager(_historyManager);
+                if (_selfImprovementManager != null) workspaceCompiler.SetSelfImprovementManager(_selfImprovementManager);
                 if (GlobalRegistry.ModeManager != null) workspaceCompiler.SetModeManager(GlobalRegistry.ModeManager);
                 if (GlobalRegistry.PlanningWorkflowManager != null) workspaceCompiler.SetPlanningWorkflowManager(GlobalRegistry.PlanningWorkflowManager);
                 var workspaceTools = workspaceCompiler.CompileAndLoadTools();
