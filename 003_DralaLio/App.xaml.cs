@@ -35,6 +35,7 @@ public partial class App : Application
         MainViewModel.RequestShowSplashCallback = splash.Show;
         // Lets the dispatcher run queued work (the splash's status updates) during the long synchronous start.
         ModelDownloader.PumpUIMessages = () => Dispatcher.Invoke(() => { }, DispatcherPriority.Background);
+        ModelDownloader.StatusCallback = splash.UpdateStatus;
         try
         {
             if (!LicenseCheck.Run())
@@ -85,6 +86,7 @@ public partial class App : Application
         finally
         {
             MainViewModel.StatusCallback = null!;
+            ModelDownloader.StatusCallback = null;
             MainViewModel.RequestClearSplashCallback = null!;
             MainViewModel.RequestShowSplashCallback = null!;
             splash.Close();

@@ -44,6 +44,34 @@ public class LMKitProviderTests : IDisposable
     }
 
     [Fact]
+    public async Task ExchangeAskedWhileAnotherRuns_WaitsForItToEnd()
+    {
+        var provider = CreateProvider(_host, [new { match = "first", reply = "one" }, new { match = "second", reply = "two" }]);
+        var started = false;
+        Task<string>? second = null;
+        void StartSecond(ToolActivityEvent activity)
+        {
+            if (!started && activity.Type == ToolActivityType.Thinking)
+            {
+                started = true; // as a handler does on an event the first exchange raises
+                second = provider.SendMessageAsync("second");
+            }
+        }
+        ToolActivityNotifier.Activity += StartSecond;
+        try
+        {
+            Assert.Equal("one", await provider.SendMessageAsync("first"));
+        }
+        finally
+        {
+            ToolActivityNotifier.Activity -= StartSecond;
+        }
+
+        Assert.Equal("two", await second!);
+        Assert.Equal(["Syvanix:Thinking", "Syvanix:Completed", "Syvanix:Thinking", "Syvanix:Completed"], Activity());
+    }
+
+    [Fact]
     public async Task ModelToolCall_WritesTheFile_AndShowsEachStepOnceWithTheResult()
     {
         var provider = CreateProvider(_host, [new { match = "save", tool = "write_file", reply = "Saved: {result}",

@@ -15,17 +15,29 @@ public class ModelDownloaderTests
         var serving = Task.Run(async () =>
         {
             var context = await server.GetContextAsync();
+            context.Response.ContentLength64 = 7;
             await context.Response.OutputStream.WriteAsync("weights"u8.ToArray());
             context.Response.Close();
         });
         var models = dir.File("Models");
 
-        var path = await new ModelDownloader(models).GetModelPathAsync(Path.Combine(".syvanix", "Models", "tiny.gguf"), $"http://127.0.0.1:{port}/tiny.gguf", "tiny");
+        var reports = new List<string>();
+        ModelDownloader.StatusCallback = reports.Add;
+        string path;
+        try
+        {
+            path = await new ModelDownloader(models).GetModelPathAsync(Path.Combine(".syvanix", "Models", "tiny.gguf"), $"http://127.0.0.1:{port}/tiny.gguf", "tiny");
+        }
+        finally
+        {
+            ModelDownloader.StatusCallback = null;
+        }
 
         await serving.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal(Path.Combine(models, "tiny.gguf"), path);
         Assert.Equal("weights", File.ReadAllText(path));
         Assert.Single(Directory.GetFiles(models));
+        Assert.Equal("Downloading tiny: 7 of 7 bytes", Assert.Single(reports));
     }
 
     [Fact]

@@ -22,6 +22,7 @@ public abstract class LLMProviderBase : ILLMProvider
     protected readonly TaskManager _taskManager;
     protected readonly FollowUpManager _followUpManager;
     protected readonly HistoryManager _historyManager;
+    private readonly SemaphoreSlim _exchangeLock = new(1, 1); // one exchange at a time: they share the conversation
 
     private const string BaseSystemPrompt = @"You are Syvanix, an AI coding assistant.
 
@@ -84,7 +85,7 @@ Remember: Quality over speed. It's better to ask for clarification than to write
     /// One exchange with the model, on a freshly built system prompt: shows "Syvanix" thinking before <paramref name="askModel"/> and done (or failed)
     /// after it when <paramref name="printOutput"/> is set, throws <see cref="EmptyLLMResponseException"/> on an
     /// empty reply, cuts the reply's memory update into the working memory and logs the interaction, with the
-    /// tool calls run meanwhile, to the history.
+    /// tool calls run meanwhile, to the history. An exchange asked for while another runs waits for it to end.
     /// </summary>
     protected async Task<string> RunExchangeAsync(string userMessage, bool printOutput, Func<Task<string?>> askModel)
     {
@@ -95,12 +96,14 @@ Remember: Quality over speed. It's better to ask for clarification than to write
                 toolCalls.Add(activity);
         }
 
-        UpdateSystemPrompt(); // the current task, context and memory may have changed since the last exchange
-        if (printOutput)
-            ToolActivityNotifier.Notify(new ToolActivityEvent(ModelActivityName, ToolActivityType.Thinking));
+        await _exchangeLock.WaitAsync();
         ToolActivityNotifier.Activity += Record;
         try
         {
+            UpdateSystemPrompt(); // the current task, context and memory may have changed since the last exchange
+            if (printOutput)
+                ToolActivityNotifier.Notify(new ToolActivityEvent(ModelActivityName, ToolActivityType.Thinking));
+
             var response = await askModel();
             if (string.IsNullOrWhiteSpace(response))
                 throw new EmptyLLMResponseException("The model returned an empty response.");
@@ -122,6 +125,7 @@ Remember: Quality over speed. It's better to ask for clarification than to write
         finally
         {
             ToolActivityNotifier.Activity -= Record;
+            _exchangeLock.Release();
         }
     }
 
@@ -275,9 +279,6 @@ Remember: Quality over speed. It's better to ask for clarification than to write
                 
                 await SaveWorkingMemory(newMemory);
                 Log.Information("Working memory updated with {Size} new characters", memoryUpdate.Length);
-                
-                // Note: Updated memory will be available on next conversation/restart
-                Log.Debug("Working memory updated - will be available after conversation restart");
             }
             
             return cleanResponse;
@@ -299,6 +300,6 @@ Remember: Quality over speed. It's better to ask for clarification than to write
         newMemory += $"[{timestamp}] (User-provided context)\n{content}";
         
         await SaveWorkingMemory(newMemory);
-        Log.Information("Added user content to working memory: {Size} characters (will be available after restart)", content.Length);
+        Log.Information("Added user content to working memory: {Size} characters (in the next exchange's prompt)", content.Length);
     }
 }

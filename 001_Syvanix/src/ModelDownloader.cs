@@ -11,6 +11,9 @@ public class ModelDownloader(string modelsDirectory)
     /// <summary>Lets the UI process its pending messages during long work on its thread; set by the UI.</summary>
     public static Action? PumpUIMessages { get; set; }
 
+    /// <summary>Shows a download's progress (bytes received, and the total when the server gives it); set by the UI.</summary>
+    public static Action<string>? StatusCallback { get; set; }
+
     /// <summary>
     /// The model file's path: <paramref name="modelPath"/> when that file exists, else the file of its name in the
     /// models directory, downloaded from <paramref name="downloadUrl"/> first when missing. With no URL, a missing
@@ -40,8 +43,25 @@ public class ModelDownloader(string modelsDirectory)
         response.EnsureSuccessStatusCode();
         // Written under another name first, so that a broken download is never taken for the model.
         var partialPath = localPath + ".part";
+        var total = response.Content.Headers.ContentLength;
+        await using (var source = await response.Content.ReadAsStreamAsync())
         await using (var file = File.Create(partialPath))
-            await response.Content.CopyToAsync(file);
+        {
+            var buffer = new byte[81920];
+            long received = 0;
+            int read;
+            while ((read = await source.ReadAsync(buffer)) > 0)
+            {
+                await file.WriteAsync(buffer.AsMemory(0, read));
+                // Reported once a megabyte and at the end, so the UI is not flooded.
+                var reportNow = (received + read) / 1_048_576 != received / 1_048_576 || received + read == total;
+                received += read;
+                if (reportNow)
+                    StatusCallback?.Invoke(total is > 0
+                        ? $"Downloading {modelName}: {received:N0} of {total:N0} bytes"
+                        : $"Downloading {modelName}: {received:N0} bytes");
+            }
+        }
         File.Move(partialPath, localPath, overwrite: true);
         Log.Information("ModelDownloader: Model {ModelName} downloaded ({Bytes} bytes)", modelName, new FileInfo(localPath).Length);
         return localPath;

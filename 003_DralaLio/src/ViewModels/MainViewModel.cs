@@ -772,7 +772,7 @@ namespace DralaLio.ViewModels
                                 ArgumentsJson = argsJson
                             };
 
-                            ChatMessages.Add(resultMessage);
+                            AddChatMessage(resultMessage);
                             ScrollToBottom = true;
                         }
 
@@ -1441,7 +1441,7 @@ namespace DralaLio.ViewModels
         /// <summary>
         /// Handles clarification choice via button click
         /// </summary>
-        public void HandleClarificationChoice(int choice)
+        public async void HandleClarificationChoice(int choice)
         {
             Serilog.Log.Information("HandleClarificationChoice: Choice {Choice} selected via button", choice);
             
@@ -1457,19 +1457,16 @@ namespace DralaLio.ViewModels
             // Simulate user input
             AddUserMessage(userInput);
             
-            // Process the response asynchronously
-            _ = Task.Run(async () =>
+            // Process the response on the UI thread, as a typed answer is
+            try
             {
-                try
-                {
-                    await HandleClarificationResponseAsync(choice.ToString());
-                }
-                catch (Exception ex)
-                {
-                    Serilog.Log.Error(ex, "Error handling clarification choice button");
-                    AddErrorMessage($"Error: {ex.Message}");
-                }
-            });
+                await HandleClarificationResponseAsync(choice.ToString());
+            }
+            catch (Exception ex)
+            {
+                Serilog.Log.Error(ex, "Error handling clarification choice button");
+                AddErrorMessage($"Error: {ex.Message}");
+            }
         }
 
         /// <summary>
@@ -1602,6 +1599,7 @@ namespace DralaLio.ViewModels
 
         private void AddChatMessage(ChatMessage chatMessage)
         {
+            _conversationSummaryManager.RecordMessage(chatMessage.Type.ToString(), chatMessage.Content, chatMessage.Timestamp);
             var dispatcher = Application.Current?.Dispatcher;
             if (dispatcher == null || dispatcher.CheckAccess())
             {
@@ -1739,7 +1737,7 @@ namespace DralaLio.ViewModels
             var formatted = skill.FormatForPrompt(args);
 
             var processedMessage = string.IsNullOrEmpty(args)
-                ? $"[SKILL INVOKED: {skill.Name}]\n\n{message}"
+                ? formatted
                 : $"[SKILL INVOKED: {skill.Name}]\nArguments: {args}\n\n{skill.Instructions}";
 
             Serilog.Log.Information("Skill '{SkillName}' invoked via /{SkillName} syntax", skillName);
@@ -2391,7 +2389,7 @@ Please either:
             InputHistory.Clear();
             foreach (var entry in _inputHistoryManager.LoadHistory())
             {
-                InputHistory.Add(entry);
+                InputHistory.Insert(0, entry);
             }
         }
 
@@ -2714,6 +2712,7 @@ Arrow Up/Down Navigate input history";
                 StatusMessage = "Reloading tools...";
                 _toolRegistry.ReloadTools();
                 LoadAvailableTools();
+                OnPropertyChanged(nameof(ToolsCount));
                 AddSystemMessage("Tools reloaded successfully.");
                 StatusMessage = $"Ready - {ToolsCount} tools loaded";
             }
