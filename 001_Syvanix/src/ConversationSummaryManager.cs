@@ -177,7 +177,7 @@ namespace Syvanix
                 if (isUpdate)
                 {
                     // Update existing summary
-                    await _contextManager.DeleteContextAsync(_conversationSummaryId);
+                    await _contextManager.DeleteContextAsync(_conversationSummaryId).ConfigureAwait(false);
                 }
 
                 // Create new/updated summary
@@ -197,7 +197,7 @@ namespace Syvanix
                     ContextCategory.ConversationSummary,
                     tags,
                     priority: 4,
-                    metadata: metadata);
+                    metadata: metadata).ConfigureAwait(false);
 
                 // Extract the ID from result
                 var idParts = result.Split(':', 2);
@@ -244,7 +244,7 @@ namespace Syvanix
                 if (isUpdate)
                 {
                     // Update existing progress
-                    await _contextManager.DeleteContextAsync(_taskProgressId);
+                    await _contextManager.DeleteContextAsync(_taskProgressId).ConfigureAwait(false);
                 }
 
                 // Create new/updated progress
@@ -266,7 +266,7 @@ namespace Syvanix
                     ContextCategory.TaskProgress,
                     tags,
                     priority: 5,
-                    metadata: metadata);
+                    metadata: metadata).ConfigureAwait(false);
 
                 // Extract the ID from result
                 var idParts = result.Split(':', 2);
