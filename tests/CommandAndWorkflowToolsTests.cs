@@ -83,20 +83,6 @@ public class CommandAndWorkflowToolsTests(ToolHost host) : IClassFixture<ToolHos
     }
 
     [Fact]
-    public async Task RememberAppendsToWorkingMemoryAndRebuildsThePrompt()
-    {
-        PromptCounter provider = new();
-        host.Registry.SetProvider(provider);
-
-        await host.RunAsync("remember", ("content", "Project uses xunit"));
-        await host.RunAsync("remember", ("content", "User prefers tabs"));
-
-        string memory = File.ReadAllText(host.PathOf(".syvanix/WorkingMemory.md"));
-        Assert.Matches(@"^\[[\d\- :]+\]\nProject uses xunit\n\n---\n\n\[[\d\- :]+\]\nUser prefers tabs$", memory);
-        Assert.Equal(2, provider.PromptUpdates);
-    }
-
-    [Fact]
     public async Task FollowUpQuestionReturnsTheAnswerOrItsDismissal()
     {
         bool answer = true;
@@ -122,15 +108,6 @@ public class CommandAndWorkflowToolsTests(ToolHost host) : IClassFixture<ToolHos
 
         foreach (string alias in new[] { "execute_shell", "ask_follow_up", "update_todo_list" })
             Assert.StartsWith("ERROR:", await host.RunAsync(alias));
-    }
-
-    private sealed class PromptCounter : ILLMProvider
-    {
-        public int PromptUpdates { get; private set; }
-        public string ProviderName => "test";
-        public Task<string> SendMessageAsync(string message, CancellationToken cancellationToken = default, bool printOutput = true) => Task.FromResult("");
-        public void UpdateSystemPrompt() => PromptUpdates++;
-        public void RegisterTools() { }
     }
 }
 

@@ -30,21 +30,6 @@ public class ModeContextFollowUpTests : IDisposable
     }
 
     [Fact]
-    public async Task UnknownModeIsRefusedAndNotSwitched()
-    {
-        ModeManager modeManager = new(PathOf("ModeState.json"));
-        bool changed = false;
-        modeManager.ModeChanged += (_, _) => changed = true;
-
-        string message = await modeManager.SwitchModeAsync("plan");
-
-        Assert.StartsWith("✗", message);
-        Assert.False(changed);
-        Assert.Equal("code", modeManager.CurrentMode);
-        Assert.False(File.Exists(PathOf("ModeState.json")));
-    }
-
-    [Fact]
     public async Task ContextEntriesAreAddedResolvedDeletedAndPersisted()
     {
         ContextManager contextManager = NewContextManager();

@@ -33,9 +33,8 @@ public class PlanningSkillsProfilesTests : IDisposable
         Assert.True(reloaded.CurrentState is { HasPlan: true, IsApproved: true, PlanFilePath: "docs/ARCHITECTURE.md", TargetMode: null });
         Assert.False(reloaded.IsPlanReadyForApproval);
 
-        await reloaded.RecordPlanAsync("docs/V2.md", "debug");
+        await reloaded.RecordPlanAsync("docs/V2.md");
         Assert.True(reloaded.IsPlanReadyForApproval);
-        Assert.Equal("debug", new PlanningWorkflowManager(statePath).CurrentState.TargetMode);
     }
 
     [Fact]

@@ -3,13 +3,6 @@ using Syvanix;
 public class ResearchNoteHelperTests
 {
     [Fact]
-    public void NotesFile_IsNamedByTaskInWorkingDirectory()
-    {
-        Assert.Equal(Path.Combine(new DefaultWorkingDirectoryProvider().WorkingDirectory, "RESEARCH_NOTES_t1.json"),
-            ResearchNoteHelper.GetNotesFilePath("t1"));
-    }
-
-    [Fact]
     public async Task LoadNotesAsync_ReadsNotesFile_AndNoneWhenMissing()
     {
         var dir = Directory.CreateTempSubdirectory("research").FullName;

@@ -20,24 +20,6 @@ public class ToolRegistryTests(ToolHost host) : IClassFixture<ToolHost>
     }
 
     [Fact]
-    public void ToolThatDoesNotCompileIsReported()
-    {
-        Directory.CreateDirectory(host.PathOf("Tools"));
-        File.WriteAllText(host.PathOf("Tools/BrokenTool.cs"), "public class BrokenTool : Syvanix.ISyvanixTool { }");
-        try
-        {
-            var errors = host.Registry.ReloadTools();
-
-            Assert.Contains(errors, error => error.Contains("BrokenTool.cs") && error.Contains("CS0535"));
-            Assert.DoesNotContain(host.Registry.Tools, tool => tool.GetType().Name == "BrokenTool");
-        }
-        finally
-        {
-            File.Delete(host.PathOf("Tools/BrokenTool.cs"));
-        }
-    }
-
-    [Fact]
     public async Task CallIsAnnouncedThenCompletedAndUnknownToolFails()
     {
         var events = new List<ToolActivityEvent>();

@@ -52,10 +52,9 @@ public class PlanningWorkflowManager
     /// Records the architecture document as the plan awaiting approval (a new plan needs a new approval).
     /// </summary>
     /// <param name="planFilePath">The markdown architecture document.</param>
-    /// <param name="targetMode">Mode to switch to after approval; null means "code".</param>
-    public async Task RecordPlanAsync(string planFilePath, string? targetMode = null)
+    public async Task RecordPlanAsync(string planFilePath)
     {
-        CurrentState = new PlanningWorkflowState { HasPlan = true, PlanFilePath = planFilePath, TargetMode = targetMode };
+        CurrentState = new PlanningWorkflowState { HasPlan = true, PlanFilePath = planFilePath };
         await JsonStateFile.SaveAsync(_statePath, CurrentState).ConfigureAwait(false);
         Log.Information("PlanningWorkflowManager: Plan recorded in {PlanFile}, awaiting approval", planFilePath);
         StateChanged?.Invoke(this, CurrentState);

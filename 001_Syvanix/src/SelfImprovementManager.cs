@@ -14,10 +14,6 @@ public class ProblemSolution
     /// <summary>The solution text; empty while none is known.</summary>
     [JsonPropertyName("description")]
     public string Description { get; set; } = "";
-
-    /// <summary>When the solution was found.</summary>
-    [JsonPropertyName("discoveredAt")]
-    public DateTime? DiscoveredAt { get; set; }
 }
 
 /// <summary>
@@ -159,7 +155,7 @@ public class SelfImprovementManager
         await _lock.WaitAsync().ConfigureAwait(false);
         try
         {
-            problem.Solution = new ProblemSolution { Description = answer.Trim(), DiscoveredAt = DateTime.UtcNow };
+            problem.Solution = new ProblemSolution { Description = answer.Trim() };
             await JsonStateFile.SaveAsync(_problemsPath, _problems).ConfigureAwait(false);
         }
         finally

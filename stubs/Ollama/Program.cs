@@ -22,8 +22,6 @@ byte[] Layer(string model) => JsonSerializer.SerializeToUtf8Bytes(rules.Where(r 
 string Digest(byte[] layer) => "sha256:" + Convert.ToHexStringLower(SHA256.HashData(layer));
 JsonObject Details() => new() { ["parent_model"] = "", ["format"] = "gguf", ["family"] = "", ["parameter_size"] = "", ["quantization_level"] = "" };
 async Task<JsonObject> Read(HttpRequest request) => (JsonObject)(await JsonNode.ParseAsync(request.Body))!;
-string Named(JsonObject body) => (string?)(body["model"] ?? body["name"]) ?? "";
-bool Streams(JsonObject body) => (bool?)body["stream"] ?? true;
 IResult Error(int status, string error) => Results.Json(new JsonObject { ["error"] = error }, statusCode: status);
 IResult Lines(IEnumerable<JsonObject> lines) => Results.Stream(async stream =>
 {
@@ -47,23 +45,10 @@ app.MapGet("/api/tags", () => new JsonObject
     }).ToArray())
 });
 
-app.MapPost("/api/show", async (HttpRequest request) =>
-{
-    var model = Named(await Read(request));
-    if (!local.Contains(model)) return Error(404, $"model '{model}' not found");
-    return Results.Json(new JsonObject
-    {
-        ["modelfile"] = "", ["parameters"] = "", ["template"] = "", ["details"] = Details(),
-        ["model_info"] = new JsonObject(), ["capabilities"] = new JsonArray("completion", "tools"), ["modified_at"] = modifiedAt
-    });
-});
-
-// As Ollama does: a streamed pull always answers 200 and reports a failure as an error line;
-// an unstreamed one answers only its last line, with 500 for an error.
+// As Ollama does: a streamed pull always answers 200 and reports a failure as an error line.
 app.MapPost("/api/pull", async (HttpRequest request) =>
 {
-    var body = await Read(request);
-    var model = Named(body);
+    var model = (string?)(await Read(request))["model"] ?? "";
     var lines = new List<JsonObject>();
     if (!models.Contains(model)) lines.Add(new() { ["error"] = "pull model manifest: file does not exist" });
     else
@@ -78,8 +63,7 @@ app.MapPost("/api/pull", async (HttpRequest request) =>
         lines.Add(new() { ["status"] = "success" });
         local.Add(model);
     }
-    if (Streams(body)) return Lines(lines);
-    return Results.Json(lines[^1], statusCode: lines[^1]["error"] is null ? 200 : 500);
+    return Lines(lines);
 });
 
 app.MapPost("/api/chat", async (HttpRequest request) =>
@@ -102,14 +86,7 @@ app.MapPost("/api/chat", async (HttpRequest request) =>
         ["function"] = new JsonObject { ["name"] = rule.Tool, ["arguments"] = rule.Arguments?.DeepClone() ?? new JsonObject() }
     });
 
-    JsonObject Chunk(JsonObject reply, bool done)
-    {
-        var chunk = new JsonObject { ["model"] = model, ["created_at"] = DateTime.UtcNow, ["message"] = reply, ["done"] = done };
-        if (done) chunk["done_reason"] = "stop";
-        return chunk;
-    }
-    if (!Streams(body)) return Results.Json(Chunk(message, true));
-    return Lines([Chunk(message, false), Chunk(new JsonObject { ["role"] = "assistant", ["content"] = "" }, true)]);
+    return Results.Json(new JsonObject { ["model"] = model, ["created_at"] = DateTime.UtcNow, ["message"] = message, ["done"] = true, ["done_reason"] = "stop" });
 });
 
 app.Run();
