@@ -131,14 +131,15 @@ Remember: Quality over speed. It's better to ask for clarification than to write
 
     /// <summary>
     /// Runs the tool calls that <paramref name="reply"/> writes as text, found by <paramref name="patterns"/>,
-    /// through the tool registry; returns each call's tool name and result (none when the reply has no call).
+    /// through the tool registry; returns the message that gives the model their results ("Result of TOOL:" and the
+    /// result, for each call), or null when the reply has no call.
     /// </summary>
-    protected async Task<List<(string ToolName, string Result)>> RunTextToolCallsAsync(string reply, IEnumerable<ToolCallPattern> patterns)
+    protected async Task<string?> RunTextToolCallsAsync(string reply, IEnumerable<ToolCallPattern> patterns)
     {
-        var results = new List<(string, string)>();
+        var results = new List<string>();
         foreach (var (toolName, arguments) in ToolCallPattern.FindToolCalls(reply, patterns))
-            results.Add((toolName, await _toolRegistry.ExecuteToolAsync(toolName, arguments!)));
-        return results;
+            results.Add($"Result of {toolName}:\n{await _toolRegistry.ExecuteToolAsync(toolName, arguments!)}");
+        return results.Count == 0 ? null : string.Join("\n\n", results);
     }
 
     protected string BuildSystemPrompt()

@@ -159,10 +159,9 @@ public class LMKitProvider : LLMProviderBase
             // Run the tool calls the model writes as text and give it their results, while it writes more
             for (var round = 0; round < _conversation.ToolPolicy.MaxCallsPerTurn && response != null; round++)
             {
-                var toolResults = await RunTextToolCallsAsync(response, _configuredPatterns);
-                if (toolResults.Count == 0)
+                if (await RunTextToolCallsAsync(response, _configuredPatterns) is not { } toolResults)
                     break;
-                response = await Submit(string.Join("\n\n", toolResults.Select(r => $"Result of {r.ToolName}:\n{r.Result}")));
+                response = await Submit(toolResults);
             }
 
             Log.Information("Received response: {Length} characters", response?.Length ?? 0);

@@ -105,10 +105,9 @@ public class OllamaProvider : LLMProviderBase
                 }
                 else
                 {
-                    var results = await RunTextToolCallsAsync(reply, TextToolCallPatterns);
-                    if (results.Count == 0)
+                    if (await RunTextToolCallsAsync(reply, TextToolCallPatterns) is not { } results)
                         return reply;
-                    _messages.Add(new JsonObject { ["role"] = "user", ["content"] = string.Join("\n\n", results.Select(r => $"Result of {r.ToolName}:\n{r.Result}")) });
+                    _messages.Add(new JsonObject { ["role"] = "user", ["content"] = results });
                 }
             }
             Log.Warning("Ollama: the model still called tools after {Rounds} rounds; its last reply is taken", MaxToolRounds);
