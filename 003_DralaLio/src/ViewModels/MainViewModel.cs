@@ -1734,11 +1734,7 @@ namespace DralaLio.ViewModels
             if (skill == null)
                 return null;
 
-            var formatted = skill.FormatForPrompt(args);
-
-            var processedMessage = string.IsNullOrEmpty(args)
-                ? formatted
-                : $"[SKILL INVOKED: {skill.Name}]\nArguments: {args}\n\n{skill.Instructions}";
+            var processedMessage = skill.FormatForPrompt(args);
 
             Serilog.Log.Information("Skill '{SkillName}' invoked via /{SkillName} syntax", skillName);
             return (skill, processedMessage);
