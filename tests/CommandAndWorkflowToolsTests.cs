@@ -85,20 +85,26 @@ public class CommandAndWorkflowToolsTests(ToolHost host) : IClassFixture<ToolHos
     [Fact]
     public async Task FollowUpQuestionReturnsTheAnswerOrItsDismissal()
     {
-        bool answer = true;
-        host.FollowUpManager.QuestionCreated += (_, _) => Task.Run(async () =>
+        Func<FollowUpQuestion, Task> respond = _ => host.FollowUpManager.AnswerActiveQuestionAsync("Blue");
+        host.FollowUpManager.QuestionCreated += (_, question) => Task.Run(async () =>
         {
             await Task.Delay(50);
-            if (answer)
-                await host.FollowUpManager.AnswerActiveQuestionAsync("Blue");
-            else
-                await host.FollowUpManager.ClearActiveQuestionAsync();
+            await respond(question);
         });
 
         Assert.Equal("User answered: Blue", await host.RunAsync("ask_follow_up", ("question", "Color?"), ("suggested_answers", new List<object> { "Blue", "Red" })));
         Assert.Equal(["Blue", "Red"], host.FollowUpManager.Questions.Single(q => q.Question == "Color?").SuggestedAnswers.Select(a => a.Text));
-        answer = false;
-        Assert.Contains("dismissed", await host.RunAsync("ask_followup_question", ("question", "Size?")).WaitAsync(TimeSpan.FromSeconds(10)));
+        foreach (Func<FollowUpQuestion, Task> dismiss in new Func<FollowUpQuestion, Task>[]
+        {
+            _ => host.FollowUpManager.ClearActiveQuestionAsync(),
+            question => host.FollowUpManager.DeleteQuestionAsync(question.Id),
+            _ => host.FollowUpManager.ClearAllAsync(),
+            question => question.Question == "Size?" ? host.FollowUpManager.CreateQuestionAsync("Another question?") : Task.CompletedTask
+        })
+        {
+            respond = dismiss;
+            Assert.Contains("dismissed", await host.RunAsync("ask_followup_question", ("question", "Size?")).WaitAsync(TimeSpan.FromSeconds(10)));
+        }
     }
 
     [Fact]

@@ -31,6 +31,27 @@ public class FilesAndHistoryTests
     }
 
     [Fact]
+    public void BackupsOfAFileAreKeptApartFromItsUnderscoreSiblings()
+    {
+        using var dir = new TempDir();
+        var file = dir.File("code.cs");
+        var sibling = dir.File("code_old.cs");
+        File.WriteAllText(file, "mine");
+        File.WriteAllText(sibling, "theirs");
+        var siblingBackups = new[] { "s1", "s2", "s3" }.Select(reason => { Thread.Sleep(20); return BackupManager.CreateBackup(sibling, reason); }).ToList();
+        Thread.Sleep(20);
+        var own = BackupManager.CreateBackup(file, "r1");
+
+        Assert.All(siblingBackups, backup => Assert.True(File.Exists(backup)));
+        Thread.Sleep(20);
+        BackupManager.CreateBackup(sibling, "s4");
+        Assert.Equal([own], BackupManager.ListBackups(file));
+        File.WriteAllText(file, "broken");
+        Assert.True(BackupManager.RestoreFromBackup(file));
+        Assert.Equal("mine", File.ReadAllText(file));
+    }
+
+    [Fact]
     public void CodeBlocksAndTheirFileNamesAreExtracted()
     {
         var reply = "Create file `hello.js`:\n```js\nconsole.log(1);\n```\nand\n```python app.py\nprint(2)\n```\n";

@@ -104,6 +104,15 @@ public class OllamaProviderTests(OllamaServer server) : IClassFixture<OllamaServ
     }
 
     [Fact]
+    public void AnUnlistedTagOfAListedFamilyGetsTheProfileOfItsOwnSize()
+    {
+        var capabilities = new ModelCapabilityManager();
+
+        Assert.Equal("llama3.1:8b", capabilities.GetProfile("llama3.1:8b-instruct-q4_0").ModelIdentifier);
+        Assert.True(capabilities.GetModelWarning("qwen3.5:4b").isNotRecommended);
+    }
+
+    [Fact]
     public async Task AModelTheServerCannotPullFailsInitialisation()
     {
         using var host = new ToolHost();

@@ -62,8 +62,8 @@ namespace Syvanix
                         Log.Information("Imported existing conversation summary from {Path}", summaryPath);
                     }
 
-                    // If no messages were tracked yet, create initial context
-                    if (_unsavedMessages.Count == 0)
+                    // If nothing was imported and no messages were tracked yet, create initial context
+                    if (_conversationSummaryId == null && _unsavedMessages.Count == 0)
                     {
                         var sb = new StringBuilder();
                         sb.AppendLine("# PROJECT CONTEXT");

@@ -77,6 +77,7 @@ public class FollowUpManager
             catch (Exception ex)
             {
                 Log.Warning(ex, "Failed to load follow-up questions from {Path}, starting with empty list", _questionsJsonPath);
+                JsonStateFile.KeepUnreadable(_questionsJsonPath);
             }
         }
         else
@@ -116,6 +117,7 @@ public class FollowUpManager
                 catch (Exception ex)
                 {
                     Log.Warning(ex, "Failed to load follow-up questions from {Path}, starting with empty list", _questionsJsonPath);
+                    JsonStateFile.KeepUnreadable(_questionsJsonPath);
                 }
             }
             else
@@ -260,6 +262,7 @@ public class FollowUpManager
             await SaveQuestionsAsync();
 
             _activeQuestion = followUpQuestion;
+            _answerCompletionSource?.TrySetCanceled();
             _answerCompletionSource = new TaskCompletionSource<string>();
 
             Log.Information("Created follow-up question: {Id}", followUpQuestion.Id);
@@ -350,7 +353,7 @@ public class FollowUpManager
             if (matchedSuggestion != null)
             {
                 // Fallback: use the question-level mode hint
-                newMode = matchedSuggestion.Mode ?? _activeQuestion.Mode;
+                newMode = matchedSuggestion.Mode ?? (string.IsNullOrEmpty(_activeQuestion.Mode) ? null : _activeQuestion.Mode);
             }
 
             // Mark as answered
@@ -517,10 +520,12 @@ public class FollowUpManager
             FollowUpQuestion question = _questions[questionId];
             _questions.Remove(questionId);
 
-            // If it was the active question, clear it
+            // If it was the active question, clear it and end the wait for its answer
             if (_activeQuestion?.Id == questionId)
             {
                 _activeQuestion = null;
+                _answerCompletionSource?.TrySetCanceled();
+                _answerCompletionSource = null;
             }
 
             await SaveQuestionsAsync();
@@ -544,6 +549,8 @@ public class FollowUpManager
             int count = _questions.Count;
             _questions.Clear();
             _activeQuestion = null;
+            _answerCompletionSource?.TrySetCanceled();
+            _answerCompletionSource = null;
 
             await SaveQuestionsAsync();
             Log.Warning("Cleared all {Count} follow-up questions", count);

@@ -60,14 +60,15 @@ public class InputEnrichmentService
             if (fileNames.Contains("package.json"))
             {
                 var packageJson = File.ReadAllText(Path.Combine(_workingDirectory, "package.json"));
+                // Next.js before React: its manifest lists react too
+                if (packageJson.Contains("\"next\""))
+                    return "Next.js application using React";
                 if (packageJson.Contains("react"))
                     return "React application using JavaScript/TypeScript";
                 if (packageJson.Contains("vue"))
                     return "Vue.js application using JavaScript/TypeScript";
                 if (packageJson.Contains("angular"))
                     return "Angular application using TypeScript";
-                if (packageJson.Contains("next"))
-                    return "Next.js application using React";
                 return "Node.js application using JavaScript/TypeScript";
             }
 

@@ -28,7 +28,21 @@ internal static class JsonStateFile
         catch (Exception ex)
         {
             Log.Warning(ex, "Failed to read {Path}, starting with a fresh state", path);
+            KeepUnreadable(path);
             return null;
+        }
+    }
+
+    /// <summary>Keeps a copy of an unreadable file beside it (FILE.unreadable), so the fresh state saved over it loses nothing.</summary>
+    public static void KeepUnreadable(string path)
+    {
+        try
+        {
+            File.Copy(path, path + ".unreadable", overwrite: true);
+        }
+        catch (Exception ex)
+        {
+            Log.Warning(ex, "Failed to keep a copy of {Path}", path);
         }
     }
 

@@ -163,10 +163,10 @@ namespace Syvanix
             if (caseInsensitiveMatch != null)
                 return _profiles[caseInsensitiveMatch];
 
-            // Try partial match (model name without specific version)
+            // Try partial match (model name without specific version, or a variant tag of a listed size)
             var partialMatch = _profiles.Keys.FirstOrDefault(k =>
                 k.StartsWith(lowerId, StringComparison.OrdinalIgnoreCase) ||
-                lowerId.StartsWith(k.Split(':')[0], StringComparison.OrdinalIgnoreCase));
+                lowerId.StartsWith(k, StringComparison.OrdinalIgnoreCase));
 
             if (partialMatch != null)
             {
@@ -741,7 +741,7 @@ namespace Syvanix
         {
             return _profiles.Values
                 .Where(p => p.IsRecommended)
-                .OrderByDescending(p => (int)p.Tier)
+                .OrderBy(p => (int)p.Tier)
                 .ThenBy(p => p.DisplayName)
                 .ToList();
         }

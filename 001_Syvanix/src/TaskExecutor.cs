@@ -103,6 +103,7 @@ public class TaskExecutor
         {
             // Update task status
             Serilog.Log.Information("ExecuteTaskAsync: Updating task {TaskId} status to InProgress", taskId);
+            var statusBefore = task.Status;
             await _taskManager.UpdateTaskStatusAsync(taskId, TaskStatus.InProgress);
 
             // Parse task items from todos markdown
@@ -111,6 +112,7 @@ public class TaskExecutor
             if (taskItems.Count == 0)
             {
                 Serilog.Log.Warning("ExecuteTaskAsync: No task items found for task {TaskId}", taskId);
+                await _taskManager.UpdateTaskStatusAsync(taskId, statusBefore);
                 return $"Task '{task.Title}' has no task items to execute.";
             }
 

@@ -42,6 +42,8 @@ namespace Syvanix
         /// </summary>
         public async Task<bool> ProcessUserInputAlwaysAsync(string userInput)
         {
+            // Set once the input has created a task (true) or is modifying the current one (false): a later failure adds no fallback task
+            bool? handled = null;
             try
             {
                 Log.Information("DIAGNOSTIC: ProcessUserInputAlwaysAsync - Starting. Current mode: '{CurrentMode}'", 
@@ -58,12 +60,13 @@ namespace Syvanix
                 {
                     Log.Warning("DIAGNOSTIC: LLM analysis returned null - using current mode as fallback");
                     // Fallback: create a new task with CURRENT mode
+                    // For architect mode, task items will be created after plan approval
                     var currentModeFallback = GetCurrentModeOrDefault();
                     await _taskManager.CreateTaskAsync(
                         GenerateTitleFromInput(userInput),
                         userInput,
                         currentModeFallback,
-                        "- [ ] " + GenerateFirstTaskItem(userInput),
+                        currentModeFallback == "architect" ? null : "- [ ] " + GenerateFirstTaskItem(userInput),
                         null, null);
                     return true;
                 }
@@ -116,6 +119,7 @@ namespace Syvanix
                         todosForItems,
                         analysisResult.Notes,
                         null);
+                    handled = true;
                     
                     // Log the task items that were created/parsed
                     if (!string.IsNullOrWhiteSpace(analysisResult.Todos))
@@ -149,6 +153,7 @@ namespace Syvanix
                     }
 
                     // Parse the task items from the LLM's modified ToDos
+                    handled = false;
                     var modifiedItems = _taskManager.ParseMarkdownToTaskItems(analysisResult.Todos);
                     Log.Information("TaskExtractionService: Updating task items for task {TaskId}", currentTask.Id);
                     
@@ -180,6 +185,8 @@ namespace Syvanix
                 Log.Error(ex, "DIAGNOSTIC: Exception in ProcessUserInputAlwaysAsync - {ExceptionType}: {Message}",
                     ex.GetType().Name, ex.Message);
                 Log.Error("DIAGNOSTIC: Stack trace: {StackTrace}", ex.StackTrace);
+                if (handled.HasValue)
+                    return handled.Value;
 
                 // Fallback: Create a basic task with CURRENT mode
                 var currentMode = GetCurrentModeOrDefault();

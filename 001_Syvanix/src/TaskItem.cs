@@ -162,10 +162,10 @@ namespace Syvanix
                     }
                 }
 
-                // Parse description
+                // Parse description - a number, boolean or object given instead of a string is kept as its JSON text
                 if (root.TryGetProperty("description", out var descElement))
                 {
-                    taskItem.Description = descElement.GetString() ?? string.Empty;
+                    taskItem.Description = descElement.ToString();
                 }
 
                 // Parse status - convert string to enum
@@ -183,7 +183,7 @@ namespace Syvanix
                 // Parse notes
                 if (root.TryGetProperty("notes", out var notesElement))
                 {
-                    taskItem.Notes = notesElement.GetString();
+                    taskItem.Notes = notesElement.ValueKind == JsonValueKind.Null ? null : notesElement.ToString();
                 }
 
                 // Parse nested subTasks - SKIP invalid entries (integers, nulls)

@@ -77,7 +77,7 @@ public class TaskItemStatusConverter : JsonConverter<TaskItemStatus>
     {
         try
         {
-            if (Enum.TryParse<TaskItemStatus>(value, ignoreCase: true, out var parsed))
+            if (Enum.TryParse<TaskItemStatus>(value, ignoreCase: true, out var parsed) && Enum.IsDefined(parsed))
             {
                 Log.Debug("TaskItemStatusConverter: Successfully parsed '{Value}' using Enum.TryParse", value);
                 return parsed;

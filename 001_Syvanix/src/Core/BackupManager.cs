@@ -100,6 +100,7 @@ public static class BackupManager
             }
 
             var backupFiles = Directory.GetFiles(directory, backupPattern)
+                .Where(f => IsBackupOf(f, fileName, extension))
                 .Select(f => new FileInfo(f))
                 .OrderByDescending(f => f.CreationTime)
                 .ToList();
@@ -267,6 +268,13 @@ public static class BackupManager
     }
 
     /// <summary>
+    /// Whether a file the wildcard found is a backup of this file, named originalfile_YYYYMMDD_HHmmss_reason.ext.bak,
+    /// and not of a sibling whose name adds an underscore suffix to it.
+    /// </summary>
+    private static bool IsBackupOf(string backupPath, string fileName, string extension) =>
+        Regex.IsMatch(Path.GetFileName(backupPath), $@"^{Regex.Escape(fileName)}_\d{{8}}_\d{{6}}_.*{Regex.Escape(extension)}\.bak$", RegexOptions.IgnoreCase);
+
+    /// <summary>
     /// Gets the most recent backup for a file.
     /// </summary>
     /// <param name="originalFilePath">The original file path</param>
@@ -287,6 +295,7 @@ public static class BackupManager
             }
 
             var mostRecent = Directory.GetFiles(directory, backupPattern)
+                .Where(f => IsBackupOf(f, fileName, extension))
                 .Select(f => new FileInfo(f))
                 .OrderByDescending(f => f.CreationTime)
                 .FirstOrDefault();
@@ -355,6 +364,7 @@ public static class BackupManager
             }
 
             var backups = Directory.GetFiles(directory, backupPattern)
+                .Where(f => IsBackupOf(f, fileName, extension))
                 .Select(f => new FileInfo(f))
                 .OrderByDescending(f => f.CreationTime)
                 .Select(f => f.FullName)
