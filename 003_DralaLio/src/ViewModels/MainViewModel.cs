@@ -628,11 +628,10 @@ namespace DralaLio.ViewModels
             AddSystemMessage("");
             AddSystemMessage("Use Tools > Generate Conversation Summary to create project context.");
 
-            // Auto-load existing conversation summary if it exists
-            _ = _conversationSummaryManager.CheckAndLoadExistingSummaryAsync();
-
-            // Refresh and reload context panel (now that any existing summary is loaded)
-            _ = LoadContextEntriesAsync();
+            // Auto-load existing conversation summary if it exists, then refresh and reload the context
+            // panel, after any load still in progress
+            _ = _conversationSummaryManager.CheckAndLoadExistingSummaryAsync()
+                .ContinueWith(_ => LoadContextEntriesAsync(waitForLoadInProgress: true));
 
             Serilog.Log.Information("MainViewModel: Initialization complete with {ToolCount} tools", ToolsCount);
             IsLoading = false;
@@ -645,7 +644,8 @@ namespace DralaLio.ViewModels
         public void SendMessage(string message)
         {
             UserInput = message;
-            _ = Task.Run(async () => await SendMessageAsync());
+            // On the UI thread: sending changes the bound collections (chat, input history)
+            _ = Application.Current.Dispatcher.InvokeAsync(SendMessageAsync);
         }
 
         public void OnClosing()
@@ -2232,9 +2232,11 @@ Please either:
         // arrives while a load is already running.
         private readonly SemaphoreSlim _contextLoadLock = new(1, 1);
 
-        private async Task LoadContextEntriesAsync()
+        private async Task LoadContextEntriesAsync(bool waitForLoadInProgress = false)
         {
-            if (!await _contextLoadLock.WaitAsync(0))
+            if (waitForLoadInProgress)
+                await _contextLoadLock.WaitAsync();
+            else if (!await _contextLoadLock.WaitAsync(0))
             {
                 Serilog.Log.Information("LoadContextEntriesAsync: Skipping - another load is already in progress");
                 return;
@@ -2442,19 +2444,19 @@ Please either:
                 var taskId = _taskManager.CurrentTask?.Id ?? "default";
                 var notesPath = ResearchNoteHelper.GetNotesFilePath(taskId);
 
-                // Clean up previous watcher
-                _researchNotesWatcher?.Dispose();
                 var dir = Path.GetDirectoryName(notesPath) ?? ".";
                 var fileName = Path.GetFileName(notesPath);
                 if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
 
-                _researchNotesWatcher = new FileSystemWatcher(dir, fileName)
+                var watcher = new FileSystemWatcher(dir, fileName)
                 {
                     EnableRaisingEvents = true,
                     NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.FileName
                 };
-                _researchNotesWatcher.Changed += OnResearchNotesChanged;
-                _researchNotesWatcher.Created += OnResearchNotesCreated;
+                watcher.Changed += OnResearchNotesChanged;
+                watcher.Created += OnResearchNotesCreated;
+                // Clean up previous watcher: swapped in one step, so loads running at once each dispose the one they replace
+                Interlocked.Exchange(ref _researchNotesWatcher, watcher)?.Dispose();
 
                 var notes = await ResearchNoteHelper.LoadNotesAsync(notesPath);
                 Application.Current?.Dispatcher.BeginInvoke(() =>
@@ -3034,7 +3036,7 @@ Arrow Up/Down Navigate input history";
                     preferredProfileName = selectedModel.ProfileName;
 
                     // After user selection, check if the model file exists
-                    if (!CheckModelExists(lmkitModelPath, workingDirectory, out _) && !string.IsNullOrWhiteSpace(downloadUrl))
+                    if (!CheckModelExists(lmkitModelPath, workingDirectory, out var selectedModelPath) && !string.IsNullOrWhiteSpace(downloadUrl))
                     {
                         var downloadResult = MessageBox.Show(
                             $"The selected model needs to be downloaded.\n\n" +
@@ -3050,6 +3052,7 @@ Arrow Up/Down Navigate input history";
                             throw new OperationCanceledException("User cancelled model download");
                         }
                     }
+                    lmkitModelPath = selectedModelPath ?? lmkitModelPath;
                 } // end else (LMKit)
             }
             else if (adjustedPath != null)
@@ -3166,6 +3169,13 @@ Arrow Up/Down Navigate input history";
             if (File.Exists(modelPath))
             {
                 adjustedPath = modelPath;
+                return true;
+            }
+
+            // A relative path is also looked up under the working folder
+            if (!Path.IsPathRooted(modelPath) && File.Exists(Path.Combine(workingDirectory, modelPath)))
+            {
+                adjustedPath = Path.Combine(workingDirectory, modelPath);
                 return true;
             }
 

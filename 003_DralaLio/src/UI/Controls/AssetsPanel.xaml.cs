@@ -143,8 +143,11 @@ namespace DralaLio.UI.Controls
 
                 // ReadAllTextAsync detects the encoding from a byte order mark and otherwise reads
                 // the file as UTF-8.
-                var content = await File.ReadAllTextAsync(SelectedAsset.FilePath);
-                PreviewContent = content;
+                var asset = SelectedAsset;
+                var content = await File.ReadAllTextAsync(asset.FilePath);
+                // An asset selected while this one was read shows its own preview, not this one
+                if (ReferenceEquals(SelectedAsset, asset))
+                    PreviewContent = content;
             }
             catch (Exception ex)
             {

@@ -21,9 +21,8 @@ namespace DralaLio.UI.Controls
     public partial class ResearchPanel : UserControl
     {
         /// <summary>
-        /// The callback runs only when the collection instance is replaced. Adding or removing
-        /// notes in the same collection does not recompute the coverage numbers until the
-        /// collection is replaced or the depth changes.
+        /// The callback runs when the collection instance is replaced; it then follows the new
+        /// collection, so adding or removing notes in it recomputes the coverage numbers too.
         /// </summary>
         public static readonly DependencyProperty ResearchNotesProperty =
             DependencyProperty.Register(nameof(ResearchNotes), typeof(ObservableCollection<ResearchNoteViewModel>), typeof(ResearchPanel), new PropertyMetadata(null, OnResearchNotesChanged));
@@ -89,9 +88,18 @@ namespace DralaLio.UI.Controls
         {
             if (d is ResearchPanel panel)
             {
+                if (e.OldValue is ObservableCollection<ResearchNoteViewModel> oldNotes)
+                    oldNotes.CollectionChanged -= panel.OnResearchNotesCollectionChanged;
+                if (e.NewValue is ObservableCollection<ResearchNoteViewModel> newNotes)
+                    newNotes.CollectionChanged += panel.OnResearchNotesCollectionChanged;
                 panel.RebuildView();
                 panel.UpdateCoverageDisplay();
             }
+        }
+
+        private void OnResearchNotesCollectionChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
+        {
+            UpdateCoverageDisplay();
         }
 
         private static void OnResearchDepthChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)

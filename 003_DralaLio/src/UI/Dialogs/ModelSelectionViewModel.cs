@@ -341,8 +341,8 @@ namespace DralaLio.UI.Dialogs
             // list from loading.
             try
             {
-                // Check if absolute/relative path exists
-                if (File.Exists(modelPath))
+                // Check if absolute/relative path exists; a relative path also under the working folder
+                if (File.Exists(modelPath) || (!Path.IsPathRooted(modelPath) && File.Exists(Path.Combine(_workingDirectory, modelPath))))
                 {
                     return true;
                 }
