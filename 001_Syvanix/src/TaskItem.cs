@@ -94,14 +94,14 @@ namespace Syvanix
         }
 
         /// <summary>
-        /// Converts this task item to the markdown format expected by IntelligentContinuationDetector.
+        /// Converts this task item to the markdown format that TaskManager.ParseMarkdownToTaskItems reads.
         /// This ensures consistent parsing of inprogress/completed/pending status.
         /// </summary>
         public string ToMarkdown(int indentLevel = 0)
         {
             var indent = new string(' ', indentLevel * 2);
-            // Map our enum to markdown markers that IntelligentContinuationDetector recognizes
-            // ParseMarkdownTodoItems: [x] = completed, [-] = inprogress, else = pending
+            // Map our enum to markdown markers that TaskManager.ParseMarkdownToTaskItems recognizes
+            // ParseMarkdownToTaskItems: [x] = completed, [-] = inprogress, else = pending
             var statusMarker = Status switch
             {
                 TaskItemStatus.Completed => "[x]",
