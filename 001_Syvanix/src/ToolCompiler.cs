@@ -39,7 +39,7 @@ namespace Syvanix
         public Action<string>? StatusCallback { get; set; }
 
         /// <summary>
-        /// Callback to pump Windows Forms messages during compilation (keeps UI responsive).
+        /// Callback to pump UI messages during compilation (keeps UI responsive).
         /// </summary>
         public Action? PumpUIMessages { get; set; }
 
