@@ -250,7 +250,7 @@ namespace Syvanix
                 Serilog.Log.Information("Registered tool: {ToolName}", tool.Name);
             }
             
-            // Register execute_shell alias AFTER tools are reloaded
+            // Register the tool aliases AFTER tools are reloaded
             RegisterToolAlias("execute_shell", "execute_command");
             RegisterToolAlias("ask_follow_up", "ask_followup_question");
             RegisterToolAlias("update_todo_list", "update_task_items");
