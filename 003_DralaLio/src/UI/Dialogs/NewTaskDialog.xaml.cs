@@ -102,7 +102,7 @@ public partial class NewTaskDialog : Window
         // Create task
         try
         {
-_taskManager.CreateTaskAsync(TaskTitle, TaskDescription, TaskMode, string.IsNullOrWhiteSpace(TaskTodos) ? null : TaskTodos).GetAwaiter().GetResult();
+            _taskManager.CreateTaskAsync(TaskTitle, TaskDescription, TaskMode, string.IsNullOrWhiteSpace(TaskTodos) ? null : TaskTodos).GetAwaiter().GetResult();
             // Treats the last entry in Tasks as the task just created. Waiting with GetResult
             // rethrows the original exception, so the catch below shows its message.
             _taskManager.SetCurrentTaskAsync(_taskManager.Tasks[^1].Id).GetAwaiter().GetResult();
