@@ -24,7 +24,7 @@ namespace DralaLio.UI.Dialogs
         public string? SelectedAnswer { get; private set; }
 
         /// <summary>
-        /// Gets the selected mode (Plan or Build) if a mode-specific answer was chosen
+        /// Gets the mode of the chosen suggested answer, if it names one
         /// </summary>
         public string? SelectedMode { get; private set; }
 

@@ -8,12 +8,12 @@ namespace DralaLio.UI.Dialogs;
 public enum ModelSelectionMode
 {
     /// <summary>
-    /// Startup mode - shows available models with quantization filter.
+    /// Startup mode - lists the model profiles, the default profile first.
     /// </summary>
     Startup,
     
     /// <summary>
-    /// Model not found mode - lists existing .gguf files for selection.
+    /// Model not found mode - lists the model profiles to use in place of a missing model file.
     /// </summary>
     ModelNotFound
 }

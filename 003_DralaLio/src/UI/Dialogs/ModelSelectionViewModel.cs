@@ -24,7 +24,7 @@ using DralaLio.UI.Commands;
 namespace DralaLio.UI.Dialogs
 {
     /// <summary>
-    /// ViewModel for the ModelSelectionWindow.
+    /// ViewModel for the ModelSelectionDialog.
     /// Centralizes all model selection logic and scenario handling.
     /// </summary>
     public class ModelSelectionViewModel : INotifyPropertyChanged
