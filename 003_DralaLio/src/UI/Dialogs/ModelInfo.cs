@@ -19,7 +19,7 @@ public class ModelInfo
     public required string ModelName { get; set; }
 
     /// <summary>
-    /// Gets or sets the full path to the model file.
+    /// Gets or sets the model file's path as configured; for Ollama, the service endpoint.
     /// </summary>
     public required string ModelPath { get; set; }
 
