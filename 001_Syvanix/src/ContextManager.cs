@@ -58,7 +58,7 @@ public class ContextManager
     /// <summary>
     /// Adds an entry and returns a confirmation whose part after ':' is the new entry's id.
     /// </summary>
-    public async Task<string> AddContextAsync(string content, ContextCategory category, List<string>? tags, int priority,
+    public async Task<string> AddContextAsync(string content, ContextCategory category, List<string>? tags, int importance,
         Dictionary<string, string>? metadata = null)
     {
         ContextEntry entry = new()
@@ -67,7 +67,7 @@ public class ContextManager
             Content = content,
             Category = category,
             Tags = tags ?? [],
-            Importance = priority,
+            Importance = importance,
             CreatedAt = DateTime.UtcNow,
             Metadata = metadata ?? []
         };

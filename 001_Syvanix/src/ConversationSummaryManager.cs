@@ -52,7 +52,7 @@ namespace Syvanix
                             summaryContent,
                             ContextCategory.ConversationSummary,
                             tags,
-                            priority: 6,
+                            importance: 6,
                             metadata: metadata);
 
                         // Store the ID so we can continue updating in rolling style
@@ -90,7 +90,7 @@ namespace Syvanix
                             sb.ToString(),
                             ContextCategory.ConversationSummary,
                             tags,
-                            priority: 5,
+                            importance: 5,
                             metadata: metadata);
 
                         var idParts = result.Split(':', 2);
@@ -196,7 +196,7 @@ namespace Syvanix
                     summaryContent,
                     ContextCategory.ConversationSummary,
                     tags,
-                    priority: 4,
+                    importance: 4,
                     metadata: metadata).ConfigureAwait(false);
 
                 // Extract the ID from result
@@ -265,7 +265,7 @@ namespace Syvanix
                     progressReport,
                     ContextCategory.TaskProgress,
                     tags,
-                    priority: 5,
+                    importance: 5,
                     metadata: metadata).ConfigureAwait(false);
 
                 // Extract the ID from result
@@ -319,7 +319,7 @@ namespace Syvanix
                 sb.ToString(),
                 ContextCategory.ConversationSummary,
                 tags,
-                priority: 5,
+                importance: 5,
                 metadata: metadata);
 
             // Extract the ID from result

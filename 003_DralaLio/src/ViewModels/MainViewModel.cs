@@ -2218,7 +2218,7 @@ Please either:
                 text,
                 type,
                 tags,
-                priority: importance
+                importance: importance
             );
 
             // Refresh context view
