@@ -328,7 +328,7 @@ namespace Syvanix
 
             Log.Information("Generated initial rolling context entry");
 
-            return $"✓ Project context initialized";
+            return "✓ Project context initialized";
         }
 
         /// <summary>
@@ -436,7 +436,7 @@ namespace Syvanix
                 sb.AppendLine("## Tools Used");
                 sb.AppendLine();
                 
-                foreach (var group in toolGroups.Take(MinMessagesForSummary))
+                foreach (var group in toolGroups.Take(10))
                 {
                     var groupCompleted = group.Count(a => a.Status == "Completed");
                     var groupFailed = group.Count(a => a.Status == "Failed");
