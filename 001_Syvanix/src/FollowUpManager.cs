@@ -517,7 +517,6 @@ public class FollowUpManager
                 return $"✗ Question not found: {questionId}";
             }
 
-            FollowUpQuestion question = _questions[questionId];
             _questions.Remove(questionId);
 
             // If it was the active question, clear it and end the wait for its answer
