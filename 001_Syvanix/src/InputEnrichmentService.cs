@@ -215,8 +215,7 @@ public class InputEnrichmentService
         var currentMode = _modeManager.CurrentMode ?? "code";
         var detectedTechStack = DetectTechStack();
 
-        var techContext = detectedTechStack;
-        var techStackUnknown = techContext.Contains("Unknown") || techContext.Contains("ASK USER");
+        var techStackUnknown = detectedTechStack.Contains("Unknown") || detectedTechStack.Contains("ASK USER");
 
         Log.Information("Tech stack detection: FileBased={FileBased}, WillLetLLMAnalyzePrompt={AnalyzePrompt}",
             detectedTechStack, techStackUnknown);
@@ -226,7 +225,7 @@ public class InputEnrichmentService
 CURRENT CONTEXT:
 - Working Directory: {_workingDirectory}
 - Current Mode: {currentMode}
-- Detected Tech Stack: {techContext}
+- Detected Tech Stack: {detectedTechStack}
 
 USER REQUEST:
 {userInput}
