@@ -47,19 +47,19 @@ namespace Syvanix
                 Log.Information("🔧 TOOL INVOKED: {ToolName} with arguments: {Arguments}", Name, arguments);
 
                 // Parse arguments
-                Dictionary<string, object> arguments_dict;
+                Dictionary<string, object> parsedArguments;
                 if (string.IsNullOrWhiteSpace(arguments) || arguments == "{}")
                 {
-                    arguments_dict = new Dictionary<string, object>();
+                    parsedArguments = new Dictionary<string, object>();
                 }
                 else
                 {
                     var jsonDoc = JsonSerializer.Deserialize<JsonElement>(arguments);
-                    arguments_dict = ConvertJsonElementToDictionary(jsonDoc);
+                    parsedArguments = ConvertJsonElementToDictionary(jsonDoc);
                 }
 
                 // Execute tool using the registry, which notifies its activity (invoked, completed with the result, failed)
-                var result = await _toolRegistry.ExecuteToolAsync(Name, arguments_dict);
+                var result = await _toolRegistry.ExecuteToolAsync(Name, parsedArguments);
 
                 Log.Information("✅ TOOL COMPLETED: {ToolName} returned: {Result}", Name, result?.Substring(0, Math.Min(200, result?.Length ?? 0)));
 
