@@ -436,7 +436,7 @@ namespace Syvanix
                 sb.AppendLine("## Tools Used");
                 sb.AppendLine();
                 
-                foreach (var group in toolGroups.Take(10))
+                foreach (var group in toolGroups.Take(MinMessagesForSummary))
                 {
                     var groupCompleted = group.Count(a => a.Status == "Completed");
                     var groupFailed = group.Count(a => a.Status == "Failed");
