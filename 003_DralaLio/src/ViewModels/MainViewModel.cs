@@ -381,7 +381,6 @@ namespace DralaLio.ViewModels
 
             StatusCallback?.Invoke("Initializing input history...");
             Serilog.Log.Information("MainViewModel: Creating InputHistoryManager...");
-            var inputHistoryPath = Path.Combine(configDir, "InputHistory.txt");
             _inputHistoryManager = new InputHistoryManager(configDir, "InputHistory.txt");
             Serilog.Log.Information("MainViewModel: InputHistoryManager created");
 
@@ -1083,10 +1082,10 @@ namespace DralaLio.ViewModels
             }
 
             // Update the processing message content instead of removing it
-            var p = ChatMessages.LastOrDefault(m => m.Type == ChatMessageType.Processing);
-            if (p != null)
+            var processingMessage = ChatMessages.LastOrDefault(m => m.Type == ChatMessageType.Processing);
+            if (processingMessage != null)
             {
-                p.Content = "Thinking and planning...";
+                processingMessage.Content = "Thinking and planning...";
                 OnPropertyChanged(nameof(ChatMessages));
             }
 
@@ -1168,9 +1167,9 @@ namespace DralaLio.ViewModels
                 var skillInvocation = TryParseSkillInvocation(message);
                 if (skillInvocation.HasValue)
                 {
-                    message = skillInvocation.Value.Item2;
-                    if (skillInvocation.Value.Item1 != null)
-                        AddSystemMessage($"Skill invoked: /{skillInvocation.Value.Item1.Name}");
+                    message = skillInvocation.Value.ProcessedMessage;
+                    if (skillInvocation.Value.Skill != null)
+                        AddSystemMessage($"Skill invoked: /{skillInvocation.Value.Skill.Name}");
                 }
 
                 // Check if this input needs a task and create one if so (task extraction service)
@@ -1185,21 +1184,21 @@ namespace DralaLio.ViewModels
                     var currentTask = _taskManager.CurrentTask;
                     if (currentTask != null)
                     {
-                        var activeNormalMode = _modeManager.CurrentMode;
-                        var requiredModeValue = currentTask.Mode;
+                        var currentMode = _modeManager.CurrentMode;
+                        var taskMode = currentTask.Mode;
 
                         // Check if the task requires a specific mode and switch to it
                         // Exception: architect mode can work on code mode tasks (e.g., editing architecture docs)
-                        bool isArchitectToCodeTransition = activeNormalMode == "architect" && requiredModeValue == "code";
+                        bool isArchitectToCodeTransition = currentMode == "architect" && taskMode == "code";
                         Serilog.Log.Information("DIAGNOSTIC: MainWindow mode check - currentMode='{CurrentMode}', taskMode='{TaskMode}', isArchitectToCode={IsArchitectToCode}",
-                            activeNormalMode, requiredModeValue, isArchitectToCodeTransition);
+                            currentMode, taskMode, isArchitectToCodeTransition);
 
-                        if (!string.IsNullOrEmpty(requiredModeValue) && requiredModeValue != activeNormalMode && !isArchitectToCodeTransition)
+                        if (!string.IsNullOrEmpty(taskMode) && taskMode != currentMode && !isArchitectToCodeTransition)
                         {
                             var previousMode = _modeManager.CurrentMode;
-                            _ = _modeManager.Modes.TryGetValue(requiredModeValue, out var modeInfo);
-                            var targetModeDisplayName = modeInfo != null ? modeInfo.Name : requiredModeValue.ToUpper();
-                            await _modeManager.SwitchModeAsync(requiredModeValue);
+                            _ = _modeManager.Modes.TryGetValue(taskMode, out var modeInfo);
+                            var targetModeDisplayName = modeInfo != null ? modeInfo.Name : taskMode.ToUpper();
+                            await _modeManager.SwitchModeAsync(taskMode);
                             NotifyModePropertiesChanged();
 
                             // Add a system message about the mode switch in the chat
@@ -1411,8 +1410,8 @@ namespace DralaLio.ViewModels
             Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
             {
                 // Check if approval message already exists (prevent duplicates)
-                var existingApprovalMessage = ChatMessages.Any(m => m.Type == ChatMessageType.PlanApproval);
-                if (existingApprovalMessage)
+                var approvalMessageExists = ChatMessages.Any(m => m.Type == ChatMessageType.PlanApproval);
+                if (approvalMessageExists)
                 {
                     Serilog.Log.Information("Plan approval message already exists, skipping duplicate");
                     return;
@@ -2325,7 +2324,7 @@ Please either:
                 if (currentTask != null)
                 {
                     var fullPath = ResearchNoteHelper.GetNotesFilePath(currentTask.Id);
-                    var researchArtifactPath = Path.GetFileName(fullPath);
+                    var notesFileName = Path.GetFileName(fullPath);
                     if (File.Exists(fullPath))
                     {
                         try
@@ -2337,17 +2336,17 @@ Please either:
                             var researchEntry = new Syvanix.ContextEntry
                             {
                                 Id = $"research_{currentTask.Id}",
-                                Content = $"🔬 Research Notes: {researchArtifactPath}\n\nPath: {researchArtifactPath}\n\n{noteCount} finding(s) recorded during research phase.",
+                                Content = $"🔬 Research Notes: {notesFileName}\n\nPath: {notesFileName}\n\n{noteCount} finding(s) recorded during research phase.",
                                 Category = Syvanix.ContextCategory.Specification,
-                                Tags = new List<string> { "research", "notes", researchArtifactPath },
+                                Tags = new List<string> { "research", "notes", notesFileName },
                                 Importance = 9,
                                 CreatedAt = File.GetCreationTimeUtc(fullPath),
                                 IsResolved = false,
                                 Metadata = new Dictionary<string, string>
                                 {
                                     ["Type"] = "ResearchNotes",
-                                    ["FilePath"] = researchArtifactPath,
-                                    ["FileName"] = researchArtifactPath,
+                                    ["FilePath"] = notesFileName,
+                                    ["FileName"] = notesFileName,
                                     ["NoteCount"] = noteCount.ToString()
                                 }
                             };
