@@ -583,7 +583,7 @@ namespace DralaLio.ViewModels
 
             // Initialize commands
             SendMessageCommand = new RelayCommand(async _ => await SendMessageAsync(), _ => CanSend);
-            NewTaskCommand =new RelayCommand(_ => ShowNewTaskDialog());
+            NewTaskCommand = new RelayCommand(_ => ShowNewTaskDialog());
             ExitCommand = new RelayCommand(_ => Application.Current?.Shutdown());
             SetModeCommand = new RelayCommand(async mode => await SetModeAsync(mode as string ?? "code"));
             ReloadToolsCommand = new RelayCommand(_ => ReloadTools());
