@@ -662,7 +662,7 @@ namespace DralaLio.ViewModels
                 DateTime.UtcNow, 
                 toolEvent.Details);
             
-            // Track file creation for Created For NEW Code table
+            // Track files the file tools write, for the assets panel and the code editor
             if (toolEvent.Type == ToolActivityType.AfterExecute)
             {
                 if (toolEvent.ToolName == "write_file" || toolEvent.ToolName == "create_file" || toolEvent.ToolName == "edit_file")
