@@ -441,9 +441,7 @@ public class FollowUpManager
                 return "✓ No active question to clear";
             }
 
-            _activeQuestion = null;
-            _answerCompletionSource?.TrySetCanceled();
-            _answerCompletionSource = null;
+            DismissActiveQuestion();
             Log.Information("Cleared active question");
             return "✓ Active question cleared";
         }
@@ -451,6 +449,16 @@ public class FollowUpManager
         {
             _lock.Release();
         }
+    }
+
+    /// <summary>
+    /// Clears the active question and ends the wait for its answer, which then reads as dismissed. Called under the lock.
+    /// </summary>
+    private void DismissActiveQuestion()
+    {
+        _activeQuestion = null;
+        _answerCompletionSource?.TrySetCanceled();
+        _answerCompletionSource = null;
     }
 
     /// <summary>
@@ -522,9 +530,7 @@ public class FollowUpManager
             // If it was the active question, clear it and end the wait for its answer
             if (_activeQuestion?.Id == questionId)
             {
-                _activeQuestion = null;
-                _answerCompletionSource?.TrySetCanceled();
-                _answerCompletionSource = null;
+                DismissActiveQuestion();
             }
 
             await SaveQuestionsAsync();
@@ -547,9 +553,7 @@ public class FollowUpManager
         {
             int count = _questions.Count;
             _questions.Clear();
-            _activeQuestion = null;
-            _answerCompletionSource?.TrySetCanceled();
-            _answerCompletionSource = null;
+            DismissActiveQuestion();
 
             await SaveQuestionsAsync();
             Log.Warning("Cleared all {Count} follow-up questions", count);
